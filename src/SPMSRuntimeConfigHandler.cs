@@ -1,0 +1,194 @@
+using dalnefen.Toolkit14;
+using dalnefen.ScorpioPlayer.Core;
+using System.Linq;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Net.Sockets;
+using System;
+
+namespace dalnefen.Toolkit14
+{
+    /// <summary>
+    /// Runtime handler for "SPMS" sources. It builds folders, accessors and playback streams from
+    /// the ServerHost and ServerPort settings.
+    /// </summary>
+    public class SPMSRuntimeConfigHandler : IRuntimeConfigHandler
+    {
+        public string RuntimeType => "SPMS";
+
+        public IPlayListFolder CreateRootFolder(PlayListFolderRuntimeConfigHandlerContext context)
+        {
+            var mRuntimePairs = context.Pairs;
+            
+            var serverUrl = mRuntimePairs?.TryGetValue("ServerHost");
+            var serverPort = mRuntimePairs?.TryGetValue("ServerPort");
+
+            // An absent or empty port falls back to 3320. A non-numeric port makes int.Parse
+            // throw.
+            if (serverPort.IsEmptyItems())
+            {
+                serverPort = "3320";
+            }
+            var lc = new SPMSPlayListFolder
+            {
+                IsRoot = true,
+            };
+            lc.SetStreamSocket(serverUrl, int.Parse(serverPort));
+            return lc;
+        }
+
+        public async Task<string> DownloadAsync(DownloadRuntimeConfigHandlerContext context)
+        {
+            // This runtime offers no download; callers always receive null.
+            return null;
+        }
+
+        public async Task<INamedRandomAccessStream> CreatePlaybackStreamAsync(CreateStreamRuntimeConfigHandlerContext context)
+        {
+            var serverUrl = MediaCategorizedHelper.GetStringValueByKey(context.Pairs, "ServerHost");
+            var serverPort = MediaCategorizedHelper.GetStringValueByKey(context.Pairs, "ServerPort");
+
+            if (serverPort.IsEmptyItems())
+            {
+                serverPort = "3320";
+            }
+
+            SPMSFolderFileAccesssor fol = new SPMSFolderFileAccesssor();
+            fol.SetStreamSocket(serverUrl, int.Parse(serverPort));
+
+            string rootPath = string.Empty;
+            if (rootPath.IsEmptyItems())
+            {
+                var subs = await fol.GetMediaFolderItemsAsync();
+                if (subs != null)
+                {
+                    if (subs.Count > 0)
+                    {
+                        var im = subs[0];
+                        // The root is the first folder's path with its own name removed. For
+                        // example, "/media/Music" named "Music" gives "/media/".
+                        rootPath = im.MediaFolderPath.Replace(im.MediaItemName, string.Empty);
+                    }
+                }
+            }
+            if (rootPath.IsEmptyItems())
+            {
+                var files = await fol.GetMediaFileItemsAsync();
+                if (files != null)
+                {
+                    if (files.Count > 0)
+                    {
+                        _ = files[0];
+                    }
+                }
+            }
+            
+            var de = new ScorpioServerFile
+            {
+                Name = context.Parsed.Segments.LastOrDefault(),
+                FullName = $"{rootPath?.CleanPath()}{"/"}{context.Parsed.LocalPath?.CleanPath()}"
+            };
+            // The `as` cast yields null if the created stream is not an INamedRandomAccessStream.
+            return SPMSFolderFileAccesssor.FuncNamedStream(de, serverUrl, int.Parse(serverPort)) as INamedRandomAccessStream;
+        }
+
+        public void InitDelegateMediaCategorizer()
+        {
+            // The key matches RuntimeType and replaces any factory already registered under
+            // "SPMS".
+            DelegateMediaCategorizer.IFolderFileAccesssors["SPMS"] = new Func<Dictionary<string, string>, Task<IFolderFileAccesssor>>(async c =>
+           {
+               var serverUrl = MediaCategorizedHelper.GetStringValueByKey(c, "ServerHost");
+               var serverPort = MediaCategorizedHelper.GetStringValueByKey(c, "ServerPort");
+
+               if (serverPort.IsEmptyItems())
+               {
+                   serverPort = "3320";
+               }
+
+               SPMSFolderFileAccesssor fol = new SPMSFolderFileAccesssor();
+               fol.SetStreamSocket(serverUrl, int.Parse(serverPort));
+
+               return fol;
+           });
+        }
+
+        public void InitNativeHandler(NativeHandlerRuntimeConfigHandlerContext context)
+        {
+            // Reports the result through AlertCallback and always returns null.
+            context.NativeHandlers["TestSPMSConnection"] = new Func<SetttingsGroupEventArgs, Task<NativeHandlerInvokeResult>>(async c =>
+            {
+                try
+                {
+                    c.Indicator?.Start();
+                    var guid = c?.RuntimeSettings?.TryGetValue("ID");
+                    var serverUrl = c?.RuntimeSettings?.TryGetValue("ServerHost");
+                    var serverPort = c?.RuntimeSettings?.TryGetValue("ServerPort");
+
+                    if (serverPort.IsEmptyItems())
+                    {
+                        serverPort = "3320";
+                    }
+                    // A non-numeric port throws here, and the outer catch shows it as an alert.
+                    int port = int.Parse(serverPort);
+                    // With no host, no connection is tried and no alert is raised.
+                    if (serverUrl.IsNotEmptyItems())
+                    {
+                        try
+                        {
+                            try
+                            {
+                                var sf = new TcpClient();
+                                sf.Connect(serverUrl, port);
+                                // If the server info or its Version is null, the lifted comparison
+                                // below is false and the Fail branch runs.
+                                var version = (await ScorpioSocketService.GetScorpioStreamingServerInfoAsync(sf, 10))?.Version;
+                                if (version >= 2)
+                                {
+                                    c.RuntimeSettings["RuntimeType"] = this.RuntimeType;
+                                    // An ID is only generated when none exists, so repeated tests
+                                    // keep the same ID.
+                                    if (guid.IsEmptyItems())
+                                    {
+                                        c.RuntimeSettings["ID"] = Guid.NewGuid().ToString();
+                                    }
+                                    context.AlertCallback($"{IRuntimeConfigHandlerExtension.Translate("Success", context)}{Environment.NewLine}{"version"}: v{version}{Environment.NewLine}");
+                                    // The finally block still stops the indicator on this early
+                                    // return.
+                                    return null;
+                                }
+                                else
+                                {
+                                    context.AlertCallback($"{IRuntimeConfigHandlerExtension.Translate("Fail", context)}{Environment.NewLine}{serverUrl}");
+                                }
+
+                            }
+                            catch (Exception ex)
+                            {
+                                context.AlertCallback($"{IRuntimeConfigHandlerExtension.Translate("Fail", context)} {ex.Message}");
+                            }
+
+                            context.AlertCallback($"1: {IRuntimeConfigHandlerExtension.Translate("Success", context)}");
+                        }
+                        catch (Exception ex)
+                        {
+                            context.AlertCallback($"1: {IRuntimeConfigHandlerExtension.Translate("Fail", context)} {ex.Message}");
+                        }
+                    }
+                    guid = null;
+                    serverUrl = null;
+                    serverPort = null;
+                }
+                catch (Exception ex)
+                {
+                    context.AlertCallback(ex.Message);
+                }
+                finally
+                {
+                    c.Indicator?.Stop();
+                }
+                return null;
+            });
+        }
+    }
+}
