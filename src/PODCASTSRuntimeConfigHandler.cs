@@ -1,7 +1,7 @@
 namespace dalnefen.Toolkit14
 {
     using dalnefen.ScorpioPlayer.Core;
-    using System.SystemExtension;
+    using static System.SystemExtension;
     using System.Net.Http;
 
 
