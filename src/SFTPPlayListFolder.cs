@@ -76,7 +76,7 @@ namespace dalnefen.Toolkit14
             var items = _client.ListDirectory(_sftpFile?.FullName ?? this.RootPath)
                 .Where(c => !c.Name.StartsWith("."))
                 .Where(c => c.IsRegularFile)?
-                .Select(c => new SftpNamedStream(c, _client)).ToList();
+                .Select(c => new SftpNamedStream((SftpFile)c, _client)).ToList();
             // Null when the directory holds no visible regular files.
             if (items.IsNotEmptyItems())
             {
@@ -95,7 +95,7 @@ namespace dalnefen.Toolkit14
             var items = _client.ListDirectory(_sftpFile?.FullName ?? this.RootPath)
                 .Where(c => !c.Name.StartsWith("."))
                 .Where(c => c.IsDirectory)?
-                .Select(c => new SFTPPlayListFolder(c, _client)).ToList();
+                .Select(c => new SFTPPlayListFolder((SftpFile)c, _client)).ToList();
             if (items.IsNotEmptyItems())
             {
                 return items;
