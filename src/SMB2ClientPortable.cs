@@ -59,7 +59,7 @@ namespace dalnefen.Toolkit14
             var c = Client.TreeConnect(shared, out var _);
             object handle = null;
             SMBLibrary.FileStatus fileStatus;
-            if (c != null && c.CreateFile(out handle, out fileStatus, path, SMBLibrary.AccessMask.FILE_LIST_DIRECTORY
+            if (c != null && c.CreateFile(out handle, out fileStatus, path, (SMBLibrary.AccessMask)SMBLibrary.DirectoryAccessMask.FILE_LIST_DIRECTORY
                 | SMBLibrary.AccessMask.SYNCHRONIZE, SMBLibrary.FileAttributes.Directory, SMBLibrary.ShareAccess.Read,
                 SMBLibrary.CreateDisposition.FILE_OPEN, SMBLibrary.CreateOptions.FILE_DIRECTORY_FILE
                 | SMBLibrary.CreateOptions.FILE_SYNCHRONOUS_IO_ALERT, null) == SMBLibrary.NTStatus.STATUS_SUCCESS)
