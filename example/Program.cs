@@ -14,7 +14,13 @@ public static class ExampleHost
 {
     public static List<string> Alerts { get; } = new();
     public static NativeHandlerRuntimeConfigHandlerContext Context { get; private set; }
-    public static IServiceProvider Container { get; set; } = new ServiceContainer();
+    public static ServiceContainer Container { get; } = new();
+
+    /// <summary>
+    /// Puts the stand-in NFS client in the container: each host name is a folder under root.
+    /// </summary>
+    public static void AddNfsClient(string root) =>
+        Container.AddService(typeof(Func<Dictionary<string, string>, INFSClientWrapper>), (Func<Dictionary<string, string>, INFSClientWrapper>)(p => new Stubs.StandInNFSClient(Path.Combine(root, p.GetValueOrDefault("HostName") ?? ""))));
 
     public static NativeHandlerRuntimeConfigHandlerContext Init()
     {
@@ -94,6 +100,7 @@ public static class ExampleHost
             Console.WriteLine("usage: test NAME k=v... | browse TYPE [Folder/Sub] k=v... | download TYPE LINK k=v... | play TYPE URI k=v...");
             return 2;
         }
+        if (Environment.GetEnvironmentVariable("TOOLKIT14_NFS") is string nfs) AddNfsClient(nfs);
         var positional = args.Skip(1).TakeWhile(a => !Regex.IsMatch(a, "^[A-Za-z_][A-Za-z0-9_]*=")).ToArray();
         var pairs = args.Skip(1 + positional.Length).Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a.Length > 1 ? a[1] : "");
         switch (args[0])
