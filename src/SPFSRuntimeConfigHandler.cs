@@ -14,7 +14,7 @@ namespace dalnefen.Toolkit14
 
         public IPlayListFolder CreateRootFolder(PlayListFolderRuntimeConfigHandlerContext context)
         {
-            return new SPFSPlaylistFolder(fullPath: context.Pairs?.TryGetValue("FullUrl"))
+            return new SPFSPlaylistFolder(context.Pairs?.TryGetValue("FullUrl"), null)
             {
                 IsRoot = true,
             };

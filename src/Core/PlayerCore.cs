@@ -130,6 +130,14 @@ namespace dalnefen.ScorpioPlayer.Core
             return extension != null && contentTypes.TryGetValue(extension, out var type) ? type : "application/octet-stream";
         }
 
+        /// <summary>
+        /// A path with forward slashes and none at either end: "\\Movies\\a.mkv" gives "Movies/a.mkv".
+        /// </summary>
+        public static string CleanPath(this string path)
+        {
+            return path?.Replace('\\', '/').Trim('/');
+        }
+
         public static bool IsVideoType(this string fileName)
         {
             return GetContentType(Path.GetExtension(fileName ?? "")).StartsWith("video/");

@@ -3,6 +3,7 @@
 // them: it answers the requests this library makes, computed from the files of the data folder
 // it is given (--data DIR) and from its own state.
 // Start: dotnet run --project stubs/StubServer -- --urls http://127.0.0.1:5080 --data DIR [--JackettApiKey KEY]
+//        [--SpmsPort 3320] [--JellyfinUser tk --JellyfinPassword tkpass --JellyfinApiKey jfkey]
 using System.Net;
 using System.Text;
 
@@ -14,7 +15,10 @@ public static class StubServer
 
     public static WebApplication Create(string[] args)
     {
-        var app = WebApplication.CreateBuilder(args).Build();
+        var builder = WebApplication.CreateBuilder(args);
+        // Property names as the services spell them, not camel-cased.
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
+        var app = builder.Build();
         var data = Path.GetFullPath(app.Configuration["data"] ?? "data");
         string Local(string path) => Path.GetFullPath(Path.Combine(data, path ?? ""));
         string Base(HttpRequest r) => $"{r.Scheme}://{r.Host}";
@@ -52,6 +56,72 @@ public static class StubServer
             });
         });
 
+        MapMediaServer(app, Local("jellyfin"));
+        if (int.TryParse(app.Configuration["SpmsPort"], out var spmsPort))
+        {
+            SpmsServer.Start(data, spmsPort, app.Lifetime.ApplicationStopping);
+        }
+
+        // Companion file server: its version (spfs.version in the data folder, else 1.1.0.0), the top
+        // folders of spfs/ as its configured folders, and a listing of any path below them.
+        var spfs = Local("spfs");
+        app.MapGet("/api/Version", () => File.Exists(Local("spfs.version")) ? File.ReadAllText(Local("spfs.version")).Trim() : "1.1.0.0");
+        app.MapGet("/api/Folders", () => Results.Json(Directory.GetDirectories(spfs).Order().ToDictionary(c => "/" + Path.GetFileName(c), c => Path.GetFileName(c))));
+        app.MapGet("/api/Files", (HttpRequest r, string path) =>
+        {
+            var dir = Path.GetFullPath(Path.Combine(spfs, (path ?? "").TrimStart('/')));
+            if (!dir.StartsWith(spfs) || !Directory.Exists(dir)) return Results.NotFound();
+            return Results.Json(Directory.GetFileSystemEntries(dir).Order().Select(c => new
+            {
+                name = Path.GetFileName(c),
+                size = File.Exists(c) ? new FileInfo(c).Length : -1,
+                downloadUrl = File.Exists(c) ? $"{Base(r)}/files/spfs/{Path.GetRelativePath(spfs, c).Replace('\\', '/')}" : null,
+            }));
+        });
         return app;
     }
+
+    static string Id(string relative) => Convert.ToHexString(Encoding.UTF8.GetBytes(relative));
+    static string FromId(string id) => Encoding.UTF8.GetString(Convert.FromHexString(id));
+
+    /// <summary>
+    /// A media server's REST API (Emby and Jellyfin speak the same): sign-in by name and password or
+    /// the API key, the top folders of root as the user's views, folders' children, items by id, and
+    /// each file's stream.
+    /// </summary>
+    static void MapMediaServer(WebApplication app, string root)
+    {
+        var config = app.Configuration;
+        var tokens = new HashSet<string> { config["JellyfinApiKey"] ?? "jfkey" };
+        const string userId = "u1";
+        bool Authorized(HttpRequest r) => tokens.Contains(r.Headers["X-Emby-Token"].ToString()) || tokens.Contains(r.Query["api_key"].ToString());
+        object Item(string path)
+        {
+            var relative = Path.GetRelativePath(root, path);
+            var isFolder = Directory.Exists(path);
+            return new { Id = Id(relative), Name = Path.GetFileName(path), IsFolder = isFolder, MediaSources = isFolder ? null : new[] { new { Size = new FileInfo(path).Length } } };
+        }
+
+        app.MapPost("/Users/AuthenticateByName", (LoginRequest login) =>
+        {
+            if (login?.Username != (config["JellyfinUser"] ?? "tk") || login.Pw != (config["JellyfinPassword"] ?? "tkpass")) return Results.Unauthorized();
+            var token = Guid.NewGuid().ToString("N");
+            lock (tokens) tokens.Add(token);
+            return Results.Json(new { AccessToken = token, User = new { Id = userId, Name = login.Username } });
+        });
+        app.MapGet("/Users", (HttpRequest r) => Authorized(r) ? Results.Json(new[] { new { Id = userId, Name = config["JellyfinUser"] ?? "tk" } }) : Results.Unauthorized());
+        app.MapGet("/Users/{user}/Views", (HttpRequest r) => Authorized(r)
+            ? Results.Json(new { Items = Directory.GetDirectories(root).Order().Select(Item) }) : Results.Unauthorized());
+        app.MapGet("/Users/{user}/Items", (HttpRequest r, string ParentId, string Ids) =>
+        {
+            if (!Authorized(r)) return Results.Unauthorized();
+            var paths = Ids != null ? Ids.Split(',').Select(c => Path.Combine(root, FromId(c))).Where(c => File.Exists(c) || Directory.Exists(c))
+                : Directory.GetFileSystemEntries(Path.Combine(root, FromId(ParentId ?? ""))).Order();
+            return Results.Json(new { Items = paths.Select(Item) });
+        });
+        app.MapGet("/Videos/{id}/stream", (HttpRequest r, string id) =>
+            Authorized(r) && File.Exists(Path.Combine(root, FromId(id))) ? Results.File(Path.Combine(root, FromId(id)), "application/octet-stream", enableRangeProcessing: true) : Results.NotFound());
+    }
+
+    record LoginRequest(string Username, string Pw);
 }

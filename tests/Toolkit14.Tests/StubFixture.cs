@@ -12,6 +12,7 @@ public sealed class StubFixture : IDisposable
     public string Data { get; } = Directory.CreateTempSubdirectory("toolkit14-").FullName;
     public int Port { get; } = FreePort();
     public string Url => $"http://127.0.0.1:{Port}";
+    public int SpmsPort { get; } = FreePort();
     readonly WebApplication app;
 
     public StubFixture()
@@ -20,7 +21,7 @@ public sealed class StubFixture : IDisposable
         Write("media/readme.txt", "readme text");
         Directory.CreateDirectory(Path.Combine(Data, "empty"));
         Write("jackett/Show.S01E02.mkv", "x");
-        app = Stubs.StubServer.Create(["--urls", Url, "--data", Data, "--JackettApiKey", "jk", "--Logging:LogLevel:Default", "Warning"]);
+        app = Stubs.StubServer.Create(["--urls", Url, "--data", Data, "--JackettApiKey", "jk", "--SpmsPort", SpmsPort.ToString(), "--Logging:LogLevel:Default", "Warning"]);
         app.StartAsync().GetAwaiter().GetResult();
     }
 
