@@ -3,7 +3,7 @@
 // them: it answers the requests this library makes, computed from the files of the data folder
 // it is given (--data DIR) and from its own state.
 // Start: dotnet run --project stubs/StubServer -- --urls http://127.0.0.1:5080 --data DIR [--JackettApiKey KEY]
-//        [--SpmsPort 3320] [--JellyfinUser tk --JellyfinPassword tkpass --JellyfinApiKey jfkey]
+//        [--SpmsPort 3320] [--DebridApiKey dk] [--JellyfinUser tk --JellyfinPassword tkpass --JellyfinApiKey jfkey]
 using System.Net;
 using System.Text;
 
@@ -57,6 +57,7 @@ public static class StubServer
         });
 
         MapMediaServer(app, Local("jellyfin"));
+        DebridServices.Map(app, data);
         if (int.TryParse(app.Configuration["SpmsPort"], out var spmsPort))
         {
             SpmsServer.Start(data, spmsPort, app.Lifetime.ApplicationStopping);
