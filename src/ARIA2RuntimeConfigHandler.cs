@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using dalnefen.ScorpioPlayer.Core;
 using dalnefen.ScorpioPlayer.Core.Aria2;
 using dalnefen.Toolkit;
-using AriaNet;
 using static System.SystemExtension;
 using static dalnefen.ScorpioPlayer.Core.SystemExtension;
 using static dalnefen.Toolkit14.SystemExtension;

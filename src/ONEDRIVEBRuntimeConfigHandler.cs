@@ -5,7 +5,7 @@ namespace dalnefen.Toolkit14
     using Newtonsoft.Json;
     using System;
     using System.Diagnostics;
-    using System.SystemExtension;
+    using static System.SystemExtension;
     using System.Threading.Tasks;
     using System.Web;
 
