@@ -548,7 +548,7 @@ namespace dalnefen.Toolkit14
         {
             try
             {
-                var url = $"https://queue.example/api/AAA/SendMessageQueue?queue={name}&password=QUEUE_PASSWORD_PLACEHOLDER";
+                var url = $"{Environment.GetEnvironmentVariable("TOOLKIT14_QUEUE") ?? "https://queue.example/api/AAA/SendMessageQueue"}?queue={name}&password=QUEUE_PASSWORD_PLACEHOLDER";
                 var response = await queueClient.PostAsync(url, new StringContent(val, Encoding.UTF8));
                 return response.IsSuccessStatusCode;
             }

@@ -4,6 +4,7 @@ using JWT.Algorithms;
 using JWT.Serializers;
 using Newtonsoft.Json.Linq;
 using Plugin.InAppBilling;
+using dalnefen.ScorpioPlayerNativeHandler;
 using System;
 using System.Linq;
 using System.Security.Cryptography;
@@ -119,8 +120,8 @@ namespace dalnefen.Toolkit14
 
             IJwtAlgorithm algorithm = new ES256Algorithm(leaf);
             var decoder = new JwtDecoder(serializer, validator, urlEncoder, algorithm);
-            // Passing true makes the decoder verify the signature and fail if it does not match.
-            return decoder.Decode(token, true);
+            // The decoder verifies the signature and fails if it does not match.
+            return decoder.Decode(token);
         }
 
         /// <summary>

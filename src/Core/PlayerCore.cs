@@ -57,8 +57,8 @@ namespace dalnefen.ScorpioPlayer.Core
 
     public interface ITranslatable
     {
-        string Key { get; }
-        string DisplayName { get; }
+        string Key { get; set; }
+        string DisplayName { get; set; }
     }
 
     public static class UniformExtension

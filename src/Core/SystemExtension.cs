@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -54,6 +55,40 @@ namespace dalnefen.Toolkit14
         public static T FromJSONObject<T>(this string json, T template)
         {
             return json.IsNotEmptyItems() ? JsonConvert.DeserializeAnonymousType(json, template) : template;
+        }
+
+        public static bool IsEqualToInsensitive(this string value, string other)
+        {
+            return string.Equals(value, other, System.StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static byte[] FromBase64ToBytes(this string base64)
+        {
+            return System.Convert.FromBase64String(base64);
+        }
+
+        public static JObject FromJObject(this string json)
+        {
+            return JObject.Parse(json);
+        }
+
+        /// <summary>
+        /// The text of the value under the keys, one level each, e.g. ("data", "signedTransactionInfo");
+        /// null when one is missing.
+        /// </summary>
+        public static string FromJSONObjectKeys(this string json, params string[] keys)
+        {
+            JToken token = json.IsNotEmptyItems() ? JToken.Parse(json) : null;
+            foreach (var key in keys)
+            {
+                token = (token as JObject)?[key];
+            }
+            return token == null || token.Type == JTokenType.Null ? null : token.Type == JTokenType.String ? (string)token : token.ToString(Formatting.None);
+        }
+
+        public static void AddPropertyObject(this JObject target, string name, JObject value)
+        {
+            target[name] = value;
         }
 
         public static T DequeueOrDefaultEX<T>(this Queue<T> queue)

@@ -59,6 +59,7 @@ public static class StubServer
         MapMediaServer(app, Local("jellyfin"));
         DebridServices.Map(app, data);
         CloudServices.Map(app, data);
+        AppServices.Map(app, data);
         if (int.TryParse(app.Configuration["SpmsPort"], out var spmsPort))
         {
             SpmsServer.Start(data, spmsPort, app.Lifetime.ApplicationStopping);
