@@ -52,9 +52,11 @@ public class AppTests(StubFixture stub)
     {
         Environment.SetEnvironmentVariable("TOOLKIT14_QUEUE", $"{stub.Url}/queue");
         var settings = new Settings();
-        var events = new AICustomEvent(settings, new Device(), new Keys($"InstrumentationKey={Guid.NewGuid()};IngestionEndpoint={stub.Url}/"));
         new AICustomEvent(settings, new Device(), new Keys($"InstrumentationKey={Guid.NewGuid()};IngestionEndpoint={stub.Url}/"));
         Assert.Equal("device-1", settings.UserIDTracker);
+        settings.UserIDTracker = "stored-tracker";
+        var events = new AICustomEvent(settings, new Device(), new Keys($"InstrumentationKey={Guid.NewGuid()};IngestionEndpoint={stub.Url}/"));
+        Assert.Equal("stored-tracker", settings.UserIDTracker);
 
         using (events.StartOp("op-1")) { }
         Assert.NotNull(events.StartOp("op-2"));
@@ -73,7 +75,9 @@ public class AppTests(StubFixture stub)
             await Task.Delay(1000);
             received = JArray.Parse(await $"{stub.Url}/ai/received".GetUrlStringAsync()).Select(c => (string)c).ToArray();
         }
-        var launched = JObject.Parse(received.Single(c => c.Contains("\"AppLaunched\"")))["data"]["baseData"]["properties"];
+        var launchedEvent = JObject.Parse(received.Single(c => c.Contains("\"AppLaunched\"")));
+        Assert.Equal("stored-tracker", (string)launchedEvent["tags"]["ai.user.id"]);
+        var launched = launchedEvent["data"]["baseData"]["properties"];
         Assert.Equal(("v", "Model-X", "user-1", "7", "device-1", "1.2.3.4", "on"), ((string)launched["k"], (string)launched["DeviceInfoModel"],
             (string)launched["UserId"], (string)launched["ProfileId"], (string)launched["DeviceCode"], (string)launched["AppVersion"], (string)launched["RuntimeFlags_Beta"]));
         foreach (var name in new[] { "trace-1", "boom-1", "SettingsPage", "metric-1", "op-1" }) Assert.Contains(received, c => c.Contains(name));
