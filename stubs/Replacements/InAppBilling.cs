@@ -17,7 +17,6 @@ namespace Plugin.InAppBilling
     {
         public string Id { get; set; }
         public string ProductId { get; set; }
-        public DateTime TransactionDateUtc { get; set; }
     }
 
     public class InAppBillingPurchaseException(PurchaseError error) : Exception(error.ToString())

@@ -11,7 +11,6 @@ namespace MonoTorrent
         /// <summary>The info hash as 40 hex digits.</summary>
         public string InfoHash { get; private set; }
         public string Name { get; private set; }
-        public IReadOnlyList<string> AnnounceUrls { get; private set; }
 
         public static bool TryParse(string uri, out MagnetLink magnetLink)
         {
@@ -32,7 +31,6 @@ namespace MonoTorrent
             {
                 InfoHash = hash,
                 Name = pairs.Where(c => c.Key == "dn").Select(c => c.Value).FirstOrDefault(),
-                AnnounceUrls = pairs.Where(c => c.Key == "tr").Select(c => c.Value).ToArray(),
             };
             return true;
         }
@@ -51,18 +49,11 @@ namespace MonoTorrent
         }
     }
 
-    public class TorrentFile
-    {
-        public string Path { get; set; }
-        public long Length { get; set; }
-    }
-
     public class Torrent
     {
         public string Name { get; private set; }
         /// <summary>The SHA-1 of the bencoded info dictionary, as 40 hex digits.</summary>
         public string InfoHash { get; private set; }
-        public IReadOnlyList<TorrentFile> Files { get; private set; }
 
         public static bool TryLoad(byte[] data, out Torrent torrent)
         {
@@ -77,14 +68,11 @@ namespace MonoTorrent
                 {
                     return false;
                 }
-                var files = info.GetValueOrDefault("files") is List<object> list
-                    ? list.Cast<Dictionary<string, object>>().Select(c => new TorrentFile
-                    {
-                        Path = string.Join("/", ((List<object>)c["path"]).Cast<byte[]>().Select(Encoding.UTF8.GetString)),
-                        Length = (long)c["length"],
-                    }).ToArray()
-                    : info.GetValueOrDefault("length") is long length ? new[] { new TorrentFile { Path = Encoding.UTF8.GetString(name), Length = length } } : null;
-                if (files == null)
+                // One file (a length) or several (a files list whose entries have a path and a length).
+                var hasFiles = info.GetValueOrDefault("files") is List<object> list
+                    ? list.Cast<Dictionary<string, object>>().All(c => c["path"] is List<object> && c["length"] is long)
+                    : info.GetValueOrDefault("length") is long;
+                if (!hasFiles)
                 {
                     return false;
                 }
@@ -93,7 +81,6 @@ namespace MonoTorrent
                 {
                     Name = Encoding.UTF8.GetString(name),
                     InfoHash = Convert.ToHexString(SHA1.HashData(data.AsSpan(start, end - start))),
-                    Files = files,
                 };
                 return true;
             }

@@ -43,7 +43,5 @@ namespace KoenZomers.OneDrive.Api.Entities
     public class OneDriveAccessToken
     {
         [Newtonsoft.Json.JsonProperty("access_token")] public string AccessToken { get; set; }
-        [Newtonsoft.Json.JsonProperty("refresh_token")] public string RefreshToken { get; set; }
-        [Newtonsoft.Json.JsonProperty("expires_in")] public int ExpiresIn { get; set; }
     }
 }

@@ -17,8 +17,6 @@ namespace SharpCifs
         /// jcifs.smb.client.lport changes nothing here.
         /// </summary>
         public static void SetProperty(string key, string value) => properties[key] = value;
-
-        public static string GetProperty(string key) => properties.TryGetValue(key, out var value) ? value : null;
     }
 }
 

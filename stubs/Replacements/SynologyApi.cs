@@ -44,10 +44,7 @@ namespace Synology.Api.Client
         }
     }
 
-    public class SynologyApiException(int code, string call) : Exception($"{call} failed with error code {code}")
-    {
-        public int Code { get; } = code;
-    }
+    public class SynologyApiException(int code, string call) : Exception($"{call} failed with error code {code}");
 
     public class InfoApi(SynologyClient client)
     {

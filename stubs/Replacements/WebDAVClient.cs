@@ -62,7 +62,7 @@ namespace WebDAVClient
             using var response = await HttpClient.SendAsync(request);
             if ((int)response.StatusCode != 207)
             {
-                throw new WebDAVException((int)response.StatusCode, $"PROPFIND {serverPath}: {(int)response.StatusCode} {response.ReasonPhrase}");
+                throw new WebDAVException($"PROPFIND {serverPath}: {(int)response.StatusCode} {response.ReasonPhrase}");
             }
             var xml = XDocument.Parse(await response.Content.ReadAsStringAsync());
             return xml.Descendants(Dav + "response").Select(r =>
@@ -83,15 +83,7 @@ namespace WebDAVClient
         }
     }
 
-    public class WebDAVException : Exception
-    {
-        public WebDAVException(int httpCode, string message) : base(message)
-        {
-            HttpCode = httpCode;
-        }
-
-        public int HttpCode { get; }
-    }
+    public class WebDAVException(string message) : Exception(message);
 }
 
 namespace WebDAVClient.Model
