@@ -100,7 +100,7 @@ namespace dalnefen.Toolkit14
         {
             return (await ItemsAsync()).Where(c => (bool?)c["IsFolder"] != true).Select(c => new HttpNamedStream(
                 $"{_session.Url}/Videos/{Uri.EscapeDataString((string)c["Id"])}/stream?static=true&api_key={Uri.EscapeDataString(_session.Token)}",
-                (ulong?)c["MediaSources"]?.FirstOrDefault()?["Size"] ?? 0, (string)c["Name"])).ToArray();
+                (ulong?)c["MediaSources"]?.FirstOrDefault()?["Size"] ?? 0, (string)c["Name"]) { ContentSource = ContentSource }).ToArray();
         }
     }
 }

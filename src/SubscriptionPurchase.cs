@@ -120,8 +120,8 @@ namespace dalnefen.Toolkit14
 
             IJwtAlgorithm algorithm = new ES256Algorithm(leaf);
             var decoder = new JwtDecoder(serializer, validator, urlEncoder, algorithm);
-            // The decoder verifies the signature and fails if it does not match.
-            return decoder.Decode(token);
+            // Passing true makes the decoder verify the signature and fail if it does not match.
+            return decoder.Decode(token, (byte[])null, true);
         }
 
         /// <summary>

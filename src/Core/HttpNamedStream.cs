@@ -33,7 +33,7 @@ namespace dalnefen.Toolkit14
         public ulong? Size { get; set; }
         public object Source => _url;
         public bool IsAvailable => true;
-        public ContentSource ContentSource => ContentSource.Web;
+        public ContentSource ContentSource { get; set; } = ContentSource.Web;
         public object Parent { get; set; }
 
         public string MediaItemName => Name;

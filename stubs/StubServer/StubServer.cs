@@ -1,7 +1,8 @@
-// Stand-in server for the remote services that can't be had on this machine (a search indexer's
-// results API, web listing pages, and the services later issues add). It is no copy of any of
-// them: it answers the requests this library makes, computed from the files of the data folder
-// it is given (--data DIR) and from its own state.
+// Stand-in server for the remote services that can't be had on this machine. This file starts it
+// and serves the data folder's files, web listing pages, a search indexer's results API, a media
+// server's REST API and the companion file server; SpmsServer, DebridServices, CloudServices and
+// AppServices add the rest. It is no copy of any of them: it answers the requests this library
+// makes, computed from the files of the data folder it is given (--data DIR) and from its own state.
 // Start: dotnet run --project stubs/StubServer -- --urls http://127.0.0.1:5080 --data DIR [--JackettApiKey KEY]
 //        [--SpmsPort 3320] [--DebridApiKey dk] [--JellyfinUser tk --JellyfinPassword tkpass --JellyfinApiKey jfkey]
 using System.Net;

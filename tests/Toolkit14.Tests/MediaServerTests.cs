@@ -51,6 +51,7 @@ public class MediaServerTests
         var key = Convert.ToHexString(Encoding.UTF8.GetBytes("Movies/a.mkv"));
         var played = await ExampleHost.PlayAsync(type, "http://host/a.mkv", new(pairs) { ["Key"] = key });
         Assert.Equal("jelly bytes", Text(await ExampleHost.ReadAllAsync(played)));
+        Assert.Equal(type, played.ContentSource.ToString());
 
         var (byKey, _) = await ExampleHost.BrowseAsync(type, "Movies", new() { ["FullUrl"] = stub.Url, ["APIKey"] = "jfkey" });
         Assert.Equal(["a.mkv"], (await byKey.GetFilesAsync()).Select(c => c.Name));
