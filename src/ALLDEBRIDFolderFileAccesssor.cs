@@ -30,7 +30,14 @@ namespace dalnefen.Toolkit14
         public string MediaItemName => _rootPath;
         public bool IsFolder => true;
 
-        AllDebridNETClient EnsureClient() => Client ??= new AllDebridNETClient(_clientId.IfEmptyUse("iOS/Android"), _apiKey);
+        AllDebridNETClient EnsureClient()
+        {
+            if (Client == null)
+            {
+                Client = new AllDebridNETClient(_clientId.IfEmptyUse("iOS/Android"), _apiKey);
+            }
+            return Client;
+        }
 
         public async Task<IReadOnlyList<IMediaFileItem>> GetMediaFileItemsAsync()
         {
@@ -38,7 +45,7 @@ namespace dalnefen.Toolkit14
             // Only a child built from a magnet has files; null elsewhere, as with its siblings.
             return Magnet?.Links?.Select(c => new HttpNamedStream(null, (ulong)c.Size, c.Filename)
             {
-                UrlCallback = async () => (await client.Links.UnlockAsync(c.Link)).Link,
+                UrlCallback = async () => { return (await client.Links.UnlockAsync(c.Link)).Link; },
             }).ToArray();
         }
 

@@ -33,9 +33,15 @@ namespace dalnefen.ScorpioPlayer.Core.Aria2
         /// <summary>
         /// Queues the link; returns the gid of the new download.
         /// </summary>
-        public async Task<string> AddUriAsync(string uri) => (string)await CallAsync("aria2.addUri", (object)new[] { uri });
+        public async Task<string> AddUriAsync(string uri)
+        {
+            return (string)await CallAsync("aria2.addUri", (object)new[] { uri });
+        }
 
-        public async Task<JToken> GetGlobalOptionAsync() => await CallAsync("aria2.getGlobalOption");
+        public async Task<JToken> GetGlobalOptionAsync()
+        {
+            return await CallAsync("aria2.getGlobalOption");
+        }
     }
 }
 

@@ -71,7 +71,8 @@ namespace dalnefen.Toolkit14
                 using var response = await _session.Http.SendAsync(request);
                 response.EnsureSuccessStatusCode();
                 var auth = JObject.Parse(await response.Content.ReadAsStringAsync());
-                (_session.Token, _session.UserId) = ((string)auth["AccessToken"], (string)auth["User"]?["Id"]);
+                _session.Token = (string)auth["AccessToken"];
+                _session.UserId = (string)auth["User"]?["Id"];
             }
             else
             {
@@ -84,9 +85,19 @@ namespace dalnefen.Toolkit14
         async Task<JToken[]> ItemsAsync()
         {
             await SignInAsync();
-            var query = ItemIds.IsNotEmptyItems() ? $"/Users/{_session.UserId}/Items?Ids={string.Join(",", ItemIds.Select(Uri.EscapeDataString))}&Fields=MediaSources"
-                : _parentId == null ? $"/Users/{_session.UserId}/Views"
-                : $"/Users/{_session.UserId}/Items?ParentId={Uri.EscapeDataString(_parentId)}&Fields=MediaSources";
+            string query;
+            if (ItemIds.IsNotEmptyItems())
+            {
+                query = $"/Users/{_session.UserId}/Items?Ids={string.Join(",", ItemIds.Select(Uri.EscapeDataString))}&Fields=MediaSources";
+            }
+            else if (_parentId == null)
+            {
+                query = $"/Users/{_session.UserId}/Views";
+            }
+            else
+            {
+                query = $"/Users/{_session.UserId}/Items?ParentId={Uri.EscapeDataString(_parentId)}&Fields=MediaSources";
+            }
             return (await GetAsync(query))["Items"]?.ToArray() ?? Array.Empty<JToken>();
         }
 

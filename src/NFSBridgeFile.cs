@@ -19,7 +19,19 @@ namespace dalnefen.Toolkit14
         Stream OpenRead(string path);
     }
 
-    public record NFSItem(string Name, bool IsDirectory, long Size);
+    public class NFSItem
+    {
+        public NFSItem(string name, bool isDirectory, long size)
+        {
+            Name = name;
+            IsDirectory = isDirectory;
+            Size = size;
+        }
+
+        public string Name { get; }
+        public bool IsDirectory { get; }
+        public long Size { get; }
+    }
 
     public static class NFSClientExtension
     {
@@ -75,10 +87,29 @@ namespace dalnefen.Toolkit14
             return _client;
         }
 
-        public string GetName() => _item.IsDirectory ? _item.Name + "/" : _item.Name;
-        public bool IsDirectory() => _item.IsDirectory;
-        public bool IsFile() => !_item.IsDirectory;
-        public bool IsHidden() => _item.Name.StartsWith(".");
+        public string GetName()
+        {
+            if (_item.IsDirectory)
+            {
+                return _item.Name + "/";
+            }
+            return _item.Name;
+        }
+
+        public bool IsDirectory()
+        {
+            return _item.IsDirectory;
+        }
+
+        public bool IsFile()
+        {
+            return !_item.IsDirectory;
+        }
+
+        public bool IsHidden()
+        {
+            return _item.Name.StartsWith(".");
+        }
 
         public async Task<ISmbFile[]> ListFilesAsync()
         {
@@ -134,6 +165,9 @@ namespace dalnefen.Toolkit14
         {
         }
 
-        protected override IFolderFileAccesssor CreateChild(ISmbFile folder) => new NFS2FolderFileAccesssor(folder);
+        protected override IFolderFileAccesssor CreateChild(ISmbFile folder)
+        {
+            return new NFS2FolderFileAccesssor(folder);
+        }
     }
 }

@@ -20,7 +20,10 @@ namespace dalnefen.Toolkit14
 
         public ONEDRIVEFolderFileAccesssor(string clientId, string clientKey, string token, string path)
         {
-            (_clientId, _clientKey, _token, _path) = (clientId, clientKey, token, path);
+            _clientId = clientId;
+            _clientKey = clientKey;
+            _token = token;
+            _path = path;
         }
 
         /// <summary>
@@ -62,7 +65,10 @@ namespace dalnefen.Toolkit14
             return new HttpNamedStream((string)item["@microsoft.graph.downloadUrl"], (ulong?)item["size"] ?? 0, (string)item["name"]);
         }
 
-        async Task<JToken[]> ChildrenAsync() => (await GetAsync(ItemPath + "/children"))["value"]?.ToArray() ?? Array.Empty<JToken>();
+        async Task<JToken[]> ChildrenAsync()
+        {
+            return (await GetAsync(ItemPath + "/children"))["value"]?.ToArray() ?? Array.Empty<JToken>();
+        }
 
         public async Task<IMediaFileItem> GetMediaFileItemAsync()
         {

@@ -45,7 +45,10 @@ namespace dalnefen.Toolkit14
         public string MediaItemName => _smbFile.GetName()?.TrimEnd('/');
         public bool IsFolder => true;
 
-        protected virtual IFolderFileAccesssor CreateChild(ISmbFile folder) => new SMBFolderFileAccesssor(folder, _rootPath);
+        protected virtual IFolderFileAccesssor CreateChild(ISmbFile folder)
+        {
+            return new SMBFolderFileAccesssor(folder, _rootPath);
+        }
 
         async Task<ISmbFile[]> ListVisibleAsync()
         {

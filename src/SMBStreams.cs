@@ -23,7 +23,10 @@ namespace dalnefen.Toolkit14
 
         public NTStatus Status { get; }
 
-        public static implicit operator NTStatusWrapper(NTStatus status) => new NTStatusWrapper(status);
+        public static implicit operator NTStatusWrapper(NTStatus status)
+        {
+            return new NTStatusWrapper(status);
+        }
     }
 
     /// <summary>
@@ -80,12 +83,15 @@ namespace dalnefen.Toolkit14
 
         public override long Seek(long offset, SeekOrigin origin)
         {
-            return Position = origin switch
+            if (origin == SeekOrigin.Begin)
             {
-                SeekOrigin.Begin => offset,
-                SeekOrigin.Current => _position + offset,
-                _ => _length + offset,
-            };
+                return Position = offset;
+            }
+            if (origin == SeekOrigin.Current)
+            {
+                return Position = _position + offset;
+            }
+            return Position = _length + offset;
         }
 
         protected override void Dispose(bool disposing)
@@ -101,7 +107,14 @@ namespace dalnefen.Toolkit14
         {
         }
 
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override void SetLength(long value)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

@@ -65,12 +65,35 @@ namespace dalnefen.Toolkit14
             return (await RequestAsync(client, new { op, path = path ?? "" })).ToObject<ScorpioServerFile[]>();
         }
 
-        public static Task<ScorpioServerFile[]> GetFilesAsync(TcpClient client) => ListAsync(client, "files", "");
-        public static Task<ScorpioServerFile[]> GetFoldersAsync(TcpClient client) => ListAsync(client, "folders", "");
-        public static Task<ScorpioServerFile[]> OpenFolderAsync(TcpClient client, IScorpioServerFolder folder) => ListAsync(client, "files", folder.FullName);
-        public static Task<ScorpioServerFile[]> GetSubFolderAsync(TcpClient client, IScorpioServerFolder folder) => ListAsync(client, "folders", folder.FullName);
-        internal static Task<ScorpioServerFile[]> GetFilesAsync(TcpClient client, string path) => ListAsync(client, "files", path);
-        internal static Task<ScorpioServerFile[]> GetFoldersAsync(TcpClient client, string path) => ListAsync(client, "folders", path);
+        public static Task<ScorpioServerFile[]> GetFilesAsync(TcpClient client)
+        {
+            return ListAsync(client, "files", "");
+        }
+
+        public static Task<ScorpioServerFile[]> GetFoldersAsync(TcpClient client)
+        {
+            return ListAsync(client, "folders", "");
+        }
+
+        public static Task<ScorpioServerFile[]> OpenFolderAsync(TcpClient client, IScorpioServerFolder folder)
+        {
+            return ListAsync(client, "files", folder.FullName);
+        }
+
+        public static Task<ScorpioServerFile[]> GetSubFolderAsync(TcpClient client, IScorpioServerFolder folder)
+        {
+            return ListAsync(client, "folders", folder.FullName);
+        }
+
+        internal static Task<ScorpioServerFile[]> GetFilesAsync(TcpClient client, string path)
+        {
+            return ListAsync(client, "files", path);
+        }
+
+        internal static Task<ScorpioServerFile[]> GetFoldersAsync(TcpClient client, string path)
+        {
+            return ListAsync(client, "folders", path);
+        }
 
         /// <summary>
         /// Up to count bytes of the file from offset, and the file's whole length.
@@ -138,7 +161,15 @@ namespace dalnefen.Toolkit14
 
         public override long Seek(long offset, SeekOrigin origin)
         {
-            return Position = origin switch { SeekOrigin.Begin => offset, SeekOrigin.Current => _position + offset, _ => Length + offset };
+            if (origin == SeekOrigin.Begin)
+            {
+                return Position = offset;
+            }
+            if (origin == SeekOrigin.Current)
+            {
+                return Position = _position + offset;
+            }
+            return Position = Length + offset;
         }
 
         protected override void Dispose(bool disposing)
@@ -154,8 +185,15 @@ namespace dalnefen.Toolkit14
         {
         }
 
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override void SetLength(long value)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            throw new NotSupportedException();
+        }
     }
 
     /// <summary>
@@ -174,7 +212,10 @@ namespace dalnefen.Toolkit14
 
         SPMSFolderFileAccesssor(string host, int port, ScorpioServerFile folder)
         {
-            (_host, _port, _fullName, _name) = (host, port, folder.FullName, folder.Name);
+            _host = host;
+            _port = port;
+            _fullName = folder.FullName;
+            _name = folder.Name;
         }
 
         public void SetStreamSocket(string host, int port)

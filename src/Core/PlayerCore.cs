@@ -13,7 +13,7 @@ namespace dalnefen.ScorpioPlayer.Core
     public enum ContentSource
     {
         Custom, Local, UserNative, Web, DynamicSource, SFTP, Sftp, WEBDAV, SMB, SMB1, NFS, EMBY, JELLYFIN,
-        SPFS, SPMS, Scorpio, ONEDRIVE, Debrid, Debird, REALDEBRID, ALLDEBRID, PREMIUMIZE, SynologyDownloadStationTask,
+        SPFS, SPMS, Scorpio, ONEDRIVE, Debrid, REALDEBRID, ALLDEBRID, PREMIUMIZE,
     }
 
     /// <summary>

@@ -83,7 +83,15 @@ namespace dalnefen.Toolkit14
             {
                 token = (token as JObject)?[key];
             }
-            return token == null || token.Type == JTokenType.Null ? null : token.Type == JTokenType.String ? (string)token : token.ToString(Formatting.None);
+            if (token == null || token.Type == JTokenType.Null)
+            {
+                return null;
+            }
+            if (token.Type == JTokenType.String)
+            {
+                return (string)token;
+            }
+            return token.ToString(Formatting.None);
         }
 
         public static void AddPropertyObject(this JObject target, string name, JObject value)

@@ -58,12 +58,12 @@ namespace dalnefen.ScorpioPlayer.Core
 
     public enum CustomEventNames
     {
-        AppLaunched, PlaybackStarted, HotkeyPressed, SearchIMDbIDEmpty, TransportControl,
+        AppLaunched, HotkeyPressed, SearchIMDbIDEmpty, TransportControl,
     }
 
     public enum CustomPageViewNames
     {
-        MainPage, PlayerPage, SettingsPage,
+        SettingsPage,
     }
 
     /// <summary>
