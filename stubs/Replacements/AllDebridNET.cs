@@ -78,10 +78,7 @@ namespace AllDebridNET
 
     public class MagnetStatus
     {
-        public long Id { get; set; }
         public string Filename { get; set; }
-        public long Size { get; set; }
-        public string Status { get; set; }
         public List<MagnetLinkFile> Links { get; set; }
     }
 
@@ -95,7 +92,5 @@ namespace AllDebridNET
     public class LinkUnlocked
     {
         public string Link { get; set; }
-        public string Filename { get; set; }
-        public long Filesize { get; set; }
     }
 }

@@ -5,12 +5,12 @@ namespace Plugin.InAppBilling
 {
     public enum ItemType
     {
-        InAppPurchase, Subscription,
+        Subscription,
     }
 
     public enum PurchaseError
     {
-        GeneralError, AppStoreUnavailable, BillingUnavailable, PaymentInvalid, PaymentNotAllowed, UserCancelled, ItemUnavailable,
+        AppStoreUnavailable, BillingUnavailable, PaymentInvalid, PaymentNotAllowed,
     }
 
     public class InAppBillingPurchase

@@ -83,9 +83,7 @@ namespace PremiumizeNET
 
     public class Transfer
     {
-        public string Id { get; set; }
         public string Name { get; set; }
-        public string Status { get; set; }
         [JsonProperty("file_id")] public string FileId { get; set; }
         [JsonProperty("folder_id")] public string FolderId { get; set; }
     }

@@ -115,20 +115,15 @@ namespace RDNET
 
     public class Download
     {
-        public string Id { get; set; }
         public string Filename { get; set; }
         public long Filesize { get; set; }
-        public string Link { get; set; }
         [JsonProperty("download")]
         public string DownloadUrl { get; set; }
     }
 
     public class Torrent
     {
-        public string Id { get; set; }
         public string Filename { get; set; }
-        public string Hash { get; set; }
-        public long Bytes { get; set; }
         public string Status { get; set; }
         public List<string> Links { get; set; }
         public List<TorrentFile> Files { get; set; }
@@ -139,7 +134,6 @@ namespace RDNET
         public long Id { get; set; }
         public string Path { get; set; }
         public long Bytes { get; set; }
-        public long Selected { get; set; }
     }
 
     public class TorrentAddResult
@@ -150,10 +144,8 @@ namespace RDNET
 
     public class UnrestrictLink
     {
-        public string Id { get; set; }
         public string Filename { get; set; }
         public long Filesize { get; set; }
-        public string Link { get; set; }
         public string Download { get; set; }
     }
 }

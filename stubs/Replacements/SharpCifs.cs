@@ -10,13 +10,13 @@ namespace SharpCifs
 {
     public static class Config
     {
-        static readonly ConcurrentDictionary<string, string> properties = new();
-
         /// <summary>
-        /// Kept for the client's settings; SMBLibrary picks its own local port, so
-        /// jcifs.smb.client.lport changes nothing here.
+        /// The client's settings; SMBLibrary picks its own local port, so jcifs.smb.client.lport
+        /// changes nothing here.
         /// </summary>
-        public static void SetProperty(string key, string value) => properties[key] = value;
+        public static void SetProperty(string key, string value)
+        {
+        }
     }
 }
 

@@ -70,7 +70,6 @@ namespace Synology.Api.Client
     public class FileStationShare
     {
         public string Name { get; set; }
-        public string Path { get; set; }
     }
 
     public class DownloadStationApi(SynologyClient client)

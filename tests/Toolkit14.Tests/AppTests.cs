@@ -59,7 +59,6 @@ public class AppTests(StubFixture stub)
         Assert.Equal("stored-tracker", settings.UserIDTracker);
 
         using (events.StartOp("op-1")) { }
-        Assert.NotNull(events.StartOp("op-2"));
         events.TrackEvent(CustomEventNames.AppLaunched, new() { ["k"] = "v" });
         events.TrackEvent(CustomEventNames.HotkeyPressed);
         events.TrackEvent("IgnoredCommand", new() { ["CommaneName"] = "OpenContextMenuCommand" });

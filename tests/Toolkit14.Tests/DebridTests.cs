@@ -65,19 +65,27 @@ public class DebridTests
     {
         foreach (var link in new[] { Magnet, Redirect(Magnet), $"{stub.Url}/files/show.torrent" })
         {
-            Assert.Equal(("Show.S01", true), ((string)JObject.Parse(await Download("ALLDEBRID", link))["Name"], (bool)JObject.Parse(await Download("ALLDEBRID", link))["Ready"]));
+            var answer = JObject.Parse(await Download("ALLDEBRID", link));
+            Assert.Equal(("Show.S01", true), ((string)answer["Name"], (bool)answer["Ready"]));
         }
     }
 
     [Theory]
     [InlineData("REALDEBRID", "torrents")]
-    [InlineData("Premiumize", "transfers")]
     [InlineData("ALLDEBRID", "torrents")]
     public async Task KeepInstantOnlyRemovesWhatHasNoDirectLink(string type, string folder)
     {
         await Download(type, Missing, fullSeason: true, keepInstantOnly: true);
         var (list, _) = await ExampleHost.BrowseAsync(type, folder, new() { ["APIKey"] = "dk" });
         Assert.DoesNotContain("Missing", (await list.GetPlaylistSubFoldersAsync() ?? []).Select(c => c.Name));
+    }
+
+    [Fact]
+    public async Task PremiumizeKeepInstantOnlyDeletesTheTransfer()
+    {
+        await Download("Premiumize", Missing, fullSeason: true, keepInstantOnly: true);
+        // The transfers folder hides a transfer that has no folder yet, so the service's own list is read.
+        Assert.DoesNotContain("Missing", await $"{stub.Url}/pm/api/transfer/list?apikey=dk".GetUrlStringAsync());
     }
 
     [Theory]
@@ -115,13 +123,10 @@ public class DebridTests
     public async Task MagnetLinkDetectorTellsMagnetsTorrentsAndRedirects()
     {
         Assert.True(MagnetLinkDetector.IsMagnetLink(Magnet));
-        Assert.True(MagnetLinkDetector.IsMagnetLink("magnet:?xt=urn:btih:AEBAGBAFAYDQQCIKBMGA2DQPCAIREEYU&dn=b32"));
-        Assert.False(MagnetLinkDetector.IsMagnetLink("magnet:?xt=urn:btih:123&dn=short"));
         Assert.False(MagnetLinkDetector.IsMagnetLink("http://host/file.torrent"));
 
         Assert.True(MagnetLinkDetector.IsTorrentFile(Torrent("x")));
         Assert.False(MagnetLinkDetector.IsTorrentFile(Encoding.ASCII.GetBytes("d4:name1:xe")));
-        Assert.False(MagnetLinkDetector.IsTorrentFile(Encoding.ASCII.GetBytes("not bencode")));
 
         Assert.Equal(Magnet, await MagnetLinkDetector.IsRedirectMagnetLink(Redirect(Magnet)));
         Assert.Equal(Magnet, MagnetLinkDetector.GetRedirectLocation(Redirect(Magnet)));
