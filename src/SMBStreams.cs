@@ -33,12 +33,11 @@ namespace dalnefen.Toolkit14
     /// A seekable read-only stream over an opened SMB2 file, read in chunks of the store's largest
     /// read; the handle is closed when the stream is disposed.
     /// </summary>
-    public class SeekableSMB2Stream : Stream
+    public class SeekableSMB2Stream : ReadOnlySeekableStream
     {
         readonly ISMBFileStoreWrapper _store;
         readonly object _handle;
         readonly long _length;
-        long _position;
 
         public SeekableSMB2Stream(ISMBFileStoreWrapper store, long length, string name, object handle)
         {
@@ -49,25 +48,16 @@ namespace dalnefen.Toolkit14
         }
 
         public string Name { get; }
-        public override bool CanRead => true;
-        public override bool CanSeek => true;
-        public override bool CanWrite => false;
         public override long Length => _length;
-
-        public override long Position
-        {
-            get => _position;
-            set => _position = value >= 0 ? value : throw new ArgumentOutOfRangeException(nameof(value));
-        }
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            count = (int)Math.Min(Math.Min(count, _store.MaxReadSize), _length - _position);
+            count = (int)Math.Min(Math.Min(count, _store.MaxReadSize), _length - Position);
             if (count <= 0)
             {
                 return 0;
             }
-            var status = _store.ReadFile(out var data, _handle, _position, count).Status;
+            var status = _store.ReadFile(out var data, _handle, Position, count).Status;
             if (status == NTStatus.STATUS_END_OF_FILE)
             {
                 return 0;
@@ -77,21 +67,8 @@ namespace dalnefen.Toolkit14
                 throw new IOException($"{Name}: {status}");
             }
             Array.Copy(data, 0, buffer, offset, data.Length);
-            _position += data.Length;
+            Position += data.Length;
             return data.Length;
-        }
-
-        public override long Seek(long offset, SeekOrigin origin)
-        {
-            if (origin == SeekOrigin.Begin)
-            {
-                return Position = offset;
-            }
-            if (origin == SeekOrigin.Current)
-            {
-                return Position = _position + offset;
-            }
-            return Position = _length + offset;
         }
 
         protected override void Dispose(bool disposing)
@@ -101,20 +78,6 @@ namespace dalnefen.Toolkit14
                 _store.CloseFile(_handle);
             }
             base.Dispose(disposing);
-        }
-
-        public override void Flush()
-        {
-        }
-
-        public override void SetLength(long value)
-        {
-            throw new NotSupportedException();
-        }
-
-        public override void Write(byte[] buffer, int offset, int count)
-        {
-            throw new NotSupportedException();
         }
     }
 }

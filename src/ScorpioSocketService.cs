@@ -60,7 +60,7 @@ namespace dalnefen.Toolkit14
             return (await RequestAsync(client, new { op = "info" }, timeoutSeconds)).ToObject<ScorpioServerInfo>();
         }
 
-        static async Task<ScorpioServerFile[]> ListAsync(TcpClient client, string op, string path)
+        internal static async Task<ScorpioServerFile[]> ListAsync(TcpClient client, string op, string path)
         {
             return (await RequestAsync(client, new { op, path = path ?? "" })).ToObject<ScorpioServerFile[]>();
         }
@@ -85,16 +85,6 @@ namespace dalnefen.Toolkit14
             return ListAsync(client, "folders", folder.FullName);
         }
 
-        internal static Task<ScorpioServerFile[]> GetFilesAsync(TcpClient client, string path)
-        {
-            return ListAsync(client, "files", path);
-        }
-
-        internal static Task<ScorpioServerFile[]> GetFoldersAsync(TcpClient client, string path)
-        {
-            return ListAsync(client, "folders", path);
-        }
-
         /// <summary>
         /// Up to count bytes of the file from offset, and the file's whole length.
         /// </summary>
@@ -105,7 +95,7 @@ namespace dalnefen.Toolkit14
         }
     }
 
-    public abstract class ScorpioRandomAccessStream : Stream
+    public abstract class ScorpioRandomAccessStream : ReadOnlySeekableStream
     {
     }
 
@@ -119,7 +109,6 @@ namespace dalnefen.Toolkit14
         readonly int _port;
         TcpClient _client;
         long? _length;
-        long _position;
 
         public ScorpioStream2(IScorpioServerFile file, string host, int port)
         {
@@ -140,36 +129,14 @@ namespace dalnefen.Toolkit14
             return result;
         }
 
-        public override bool CanRead => true;
-        public override bool CanSeek => true;
-        public override bool CanWrite => false;
         public override long Length => _length ??= ReadRange(0, 0).Item1;
-
-        public override long Position
-        {
-            get => _position;
-            set => _position = value >= 0 ? value : throw new ArgumentOutOfRangeException(nameof(value));
-        }
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            var (_, data) = ReadRange(_position, Math.Min(count, 1 << 20));
+            var (_, data) = ReadRange(Position, Math.Min(count, 1 << 20));
             Array.Copy(data, 0, buffer, offset, data.Length);
-            _position += data.Length;
+            Position += data.Length;
             return data.Length;
-        }
-
-        public override long Seek(long offset, SeekOrigin origin)
-        {
-            if (origin == SeekOrigin.Begin)
-            {
-                return Position = offset;
-            }
-            if (origin == SeekOrigin.Current)
-            {
-                return Position = _position + offset;
-            }
-            return Position = Length + offset;
         }
 
         protected override void Dispose(bool disposing)
@@ -179,20 +146,6 @@ namespace dalnefen.Toolkit14
                 _client?.Dispose();
             }
             base.Dispose(disposing);
-        }
-
-        public override void Flush()
-        {
-        }
-
-        public override void SetLength(long value)
-        {
-            throw new NotSupportedException();
-        }
-
-        public override void Write(byte[] buffer, int offset, int count)
-        {
-            throw new NotSupportedException();
         }
     }
 
@@ -228,21 +181,21 @@ namespace dalnefen.Toolkit14
         public string MediaItemName => _name ?? _host;
         public bool IsFolder => true;
 
-        async Task<ScorpioServerFile[]> ListAsync(Func<TcpClient, string, Task<ScorpioServerFile[]>> list)
+        async Task<ScorpioServerFile[]> ListAsync(string op)
         {
             using var client = new TcpClient();
             await client.ConnectAsync(_host, _port);
-            return await list(client, _fullName ?? "");
+            return await ScorpioSocketService.ListAsync(client, op, _fullName);
         }
 
         public async Task<IReadOnlyList<IMediaFileItem>> GetMediaFileItemsAsync()
         {
-            return (await ListAsync(ScorpioSocketService.GetFilesAsync)).Select(c => (IMediaFileItem)FuncNamedStream(c, _host, _port)).ToArray();
+            return (await ListAsync("files")).Select(c => (IMediaFileItem)FuncNamedStream(c, _host, _port)).ToArray();
         }
 
         public async Task<IReadOnlyList<IMediaFolderItem>> GetMediaFolderItemsAsync()
         {
-            return (await ListAsync(ScorpioSocketService.GetFoldersAsync)).Where(c => !c.FullName.StartsWith("@"))
+            return (await ListAsync("folders")).Where(c => !c.FullName.StartsWith("@"))
                 .Select(c => new SPMSFolderFileAccesssor(_host, _port, c)).ToArray();
         }
 

@@ -16,7 +16,6 @@ namespace Plugin.InAppBilling
     public class InAppBillingPurchase
     {
         public string Id { get; set; }
-        public string ProductId { get; set; }
     }
 
     public class InAppBillingPurchaseException(PurchaseError error) : Exception(error.ToString())

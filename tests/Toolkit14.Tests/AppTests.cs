@@ -103,7 +103,7 @@ public class AppTests(StubFixture stub)
         Assert.True((await purchase.TryPurchase("allowed-user", c => bought = c)).DidNotPurchase);
         Assert.False(InAppBillingStandIn.IsConnected);
 
-        InAppBillingStandIn.SetNextPurchase(new InAppBillingPurchase { Id = "p-1", ProductId = "product-1" });
+        InAppBillingStandIn.SetNextPurchase(new InAppBillingPurchase { Id = "p-1" });
         var done = await purchase.TryPurchase("allowed-user", c => bought = c);
         Assert.Equal(("p-1", false, null), (bought?.Id, done.DidNotPurchase, done.Message));
 
