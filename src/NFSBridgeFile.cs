@@ -21,16 +21,9 @@ namespace dalnefen.Toolkit14
 
     public class NFSItem
     {
-        public NFSItem(string name, bool isDirectory, long size)
-        {
-            Name = name;
-            IsDirectory = isDirectory;
-            Size = size;
-        }
-
-        public string Name { get; }
-        public bool IsDirectory { get; }
-        public long Size { get; }
+        public string Name { get; set; }
+        public bool IsDirectory { get; set; }
+        public long Size { get; set; }
     }
 
     public static class NFSClientExtension
@@ -64,7 +57,7 @@ namespace dalnefen.Toolkit14
         readonly NFSItem _item;
 
         public NFSBridgeFile(INFSClientWrapper client, Func<INFSClientWrapper> reconnect)
-            : this(client, reconnect, "/", new NFSItem("", true, 0))
+            : this(client, reconnect, "/", new NFSItem { Name = "", IsDirectory = true })
         {
         }
 
@@ -113,7 +106,7 @@ namespace dalnefen.Toolkit14
 
         public async Task<ISmbFile[]> ListFilesAsync()
         {
-            var items = Path == "/" ? Client().GetExportedDevices().Select(c => new NFSItem(c, true, 0)) : Client().GetItemList(Path);
+            var items = Path == "/" ? Client().GetExportedDevices().Select(c => new NFSItem { Name = c, IsDirectory = true }) : Client().GetItemList(Path);
             return items.Select(c => new NFSBridgeFile(_client, _reconnect, $"{Path.TrimEnd('/')}/{c.Name}", c)).ToArray();
         }
 

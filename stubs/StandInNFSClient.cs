@@ -14,7 +14,7 @@ public class StandInNFSClient(string folder) : INFSClientWrapper
     string Local(string path) => Path.Combine(folder, path.TrimStart('/'));
 
     public IReadOnlyList<NFSItem> GetItemList(string path) => new DirectoryInfo(Local(path)).GetFileSystemInfos().OrderBy(c => c.Name)
-        .Select(c => new NFSItem(c.Name, c is DirectoryInfo, c is FileInfo f ? f.Length : 0)).ToArray();
+        .Select(c => new NFSItem { Name = c.Name, IsDirectory = c is DirectoryInfo, Size = c is FileInfo f ? f.Length : 0 }).ToArray();
 
     public Stream OpenRead(string path) => File.OpenRead(Local(path));
 }
