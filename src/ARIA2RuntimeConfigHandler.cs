@@ -79,8 +79,8 @@ namespace dalnefen.Toolkit14
                     if (host.IsNotEmptyItems())
                     {
                         var parsedPort = 6800;
-                        // Only a port from 1 to 65534 is taken; anything else falls back to 6800.
-                        if (int.TryParse(port, out var i) && i > 0 && i < 65535) { parsedPort = i; }
+                        // Only a port from 1 to 65535 is taken; anything else falls back to 6800.
+                        if (int.TryParse(port, out var i) && i > 0 && i <= 65535) { parsedPort = i; }
                         var baseurl = $"{protocol}://{host}:{parsedPort}/{path}";
                         var key = (SecretToken ?? "");
                         var aria2 = new AriaManager(baseurl, key);

@@ -1,7 +1,9 @@
 using AngleSharp;
+using AngleSharp.Html.Dom;
 using dalnefen.ScorpioPlayer.Core;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -39,10 +41,10 @@ namespace dalnefen.Toolkit14
                         return FolderName;
                     }
                     Uri uri;
-                    // _path is never assigned, so it is always null here. Any throw inside this
-                    // block, including one from new Uri on a relative or bad _serverUrl, falls
-                    // through to the catch.
-                    if (Uri.TryCreate(new Uri(_serverUrl), _path, out uri))
+                    // _path is never assigned, so the name comes from _serverUrl itself. Any throw
+                    // inside this block, including one from new Uri on a relative or bad
+                    // _serverUrl, falls through to the catch.
+                    if (Uri.TryCreate(new Uri(_serverUrl), _path ?? string.Empty, out uri))
                     {
 
                         // For a URL ending in a slash the last segment keeps that slash, e.g.
@@ -114,10 +116,10 @@ namespace dalnefen.Toolkit14
                 var cellSelector = ".file";
                 var cells = document.QuerySelectorAll(cellSelector);
 
-                // Convert.ToInt64 of a null string gives 0, so a row without a length cell becomes
-                // size 0 and is filtered out later. The href is used as given, so a relative link
-                // stays relative.
-                return cells.Select(m => new WebItem { Name = m.Children.FirstOrDefault(c => c.ClassName == "name")?.InnerHtml, Url = m.Children.FirstOrDefault(c => c.ClassName == "name")?.GetAttribute("href"), Size = Convert.ToInt64(m.Children.FirstOrDefault(c => c.ClassName == "length")?.InnerHtml) }).ToArray();
+                // A row without a length cell becomes size 0 and is filtered out later; lengths may
+                // carry thousands separators, e.g. "1,234". A relative href is resolved against the
+                // page's address.
+                return cells.Select(m => new WebItem { Name = m.Children.FirstOrDefault(c => c.ClassName == "name")?.InnerHtml, Url = (m.Children.FirstOrDefault(c => c.ClassName == "name") as IHtmlAnchorElement)?.Href, Size = long.Parse(m.Children.FirstOrDefault(c => c.ClassName == "length")?.InnerHtml ?? "0", NumberStyles.AllowThousands, CultureInfo.InvariantCulture) }).ToArray();
             }
             catch (Exception)
             {
@@ -139,7 +141,7 @@ namespace dalnefen.Toolkit14
                 var cellSelector = ".directory";
                 var cells = document.QuerySelectorAll(cellSelector);
 
-                var cells2 = cells.Select(c => new WebItem { Name = c.Children.FirstOrDefault(e => e.ClassName == "name")?.InnerHtml, Url = c.Children.FirstOrDefault(e => e.ClassName == "name")?.GetAttribute("href"), Size = -1 }).ToArray();
+                var cells2 = cells.Select(c => new WebItem { Name = c.Children.FirstOrDefault(e => e.ClassName == "name")?.InnerHtml, Url = (c.Children.FirstOrDefault(e => e.ClassName == "name") as IHtmlAnchorElement)?.Href, Size = -1 }).ToArray();
 
                 return cells2;
             }

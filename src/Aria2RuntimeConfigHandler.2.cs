@@ -75,9 +75,8 @@ namespace dalnefen.Toolkit14
                     if (host.IsNotEmptyItems())
                     {
                         var portInt = 6800;
-                        // The check is exclusive, so 65535 falls back to 6800 along with 0 and
-                        // negative values.
-                        if (int.TryParse(portString, out var _tempPortInt) && _tempPortInt > 0 && _tempPortInt < 65535)
+                        // 0, negative values and values above 65535 fall back to 6800.
+                        if (int.TryParse(portString, out var _tempPortInt) && _tempPortInt > 0 && _tempPortInt <= 65535)
                         {
                             portInt = _tempPortInt;
                         }

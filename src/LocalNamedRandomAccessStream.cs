@@ -45,9 +45,8 @@ namespace dalnefen.Toolkit14
 		}
 
 		/// <summary>
-		/// Deletes this wrapper's own file once for each wrapper item passed, whatever file the
-		/// item points at. Returns false if the array is empty or any delete failed; the loop still
-		/// goes on after a failure.
+		/// Deletes the file of each wrapper item passed. Returns false if the array is empty or any
+		/// delete failed; the loop still goes on after a failure.
 		/// </summary>
 		public async Task<bool> DeleteItemsAsync(object[] names)
 		{
@@ -58,9 +57,9 @@ namespace dalnefen.Toolkit14
 				{
 					try
 					{
-						if (item is LocalNamedRandomAccessStream)
+						if (item is LocalNamedRandomAccessStream other)
 						{
-							var dir = file.FullName.ToString();
+							var dir = other.file.FullName.ToString();
 							if (File.Exists(dir))
 							{
 								File.Delete(dir);

@@ -134,9 +134,9 @@ namespace dalnefen.Toolkit14
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-
+                        ex = e;
                     }
                 }
                 if (ex == null)

@@ -19,8 +19,8 @@ namespace dalnefen.Toolkit14
 		{
 			try
 			{
-				HttpClient client = new HttpClient();
-				var c = await client.GetAsync(url);
+				using HttpClient client = new HttpClient();
+				using var c = await client.GetAsync(url);
 				if (c.StatusCode == HttpStatusCode.Found || c.StatusCode == HttpStatusCode.Moved)
 				{
 					var location = c.Headers.Location.ToString();
@@ -36,9 +36,10 @@ namespace dalnefen.Toolkit14
 			{
 
 			}
-			// Also reached when a redirect exists but is not a magnet link, so that location is
-			// returned unchecked.
-			return GetRedirectLocation(url);
+			// Also reached when a redirect exists but is not a magnet link; only a magnet location
+			// is returned.
+			var redirect = GetRedirectLocation(url);
+			return IsMagnetLink(redirect) ? redirect : null;
 		}
 
 		/// <summary>
@@ -100,7 +101,7 @@ namespace dalnefen.Toolkit14
 		{
 			try
 			{
-				HttpClient client = new HttpClient();
+				using HttpClient client = new HttpClient();
 				var c = await client.GetAsync(url);
 				if (c.StatusCode == HttpStatusCode.Found || c.StatusCode == HttpStatusCode.Moved)
 				{

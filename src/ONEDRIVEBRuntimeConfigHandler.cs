@@ -124,9 +124,8 @@ namespace dalnefen.Toolkit14
                             }
                             catch (Exception ex)
                             {
-                                // After reporting the failure execution continues to the next
-                                // alert.
                                 context.AlertCallback($"{"Fail".Translate(context)} {ex.Message}");
+                                return null;
                             }
                             context.AlertCallback($"1: {"Success".Translate(context)}");
                         }

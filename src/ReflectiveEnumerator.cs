@@ -31,9 +31,8 @@ namespace dalnefen.Toolkit14
 			types = types.Where(c => predicate == null || predicate(c));
 			if (typeof(T).IsInterface)
 			{
-				// For interfaces this keeps abstract classes too, so creating instances from them
-				// fails.
-				types = types.Where(t => typeof(T).IsAssignableFrom(t) && !t.IsInterface);
+				// Abstract classes are left out, as they cannot be created.
+				types = types.Where(t => typeof(T).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract);
 			}
 			else
 			{

@@ -24,9 +24,8 @@ namespace dalnefen.Toolkit14
             var remotePath = context.Pairs?.TryGetValue("Path");
             var strPort = context.Pairs?.TryGetValue("ServerPort");
             var port = 22;
-            // Ports outside 1 to 65534, and text that does not parse, fall back to 22; note that
-            // 65535 itself is rejected by the upper bound.
-            if (int.TryParse(strPort, out var _port) && _port > 0 && _port < 65535)
+            // Ports outside 1 to 65535, and text that does not parse, fall back to 22.
+            if (int.TryParse(strPort, out var _port) && _port > 0 && _port <= 65535)
             {
                 port = _port;
             }
@@ -87,11 +86,11 @@ namespace dalnefen.Toolkit14
                             try
                             {
                                 var port = 22;
-                                if (int.TryParse(strPort, out var _port) && _port > 0 && _port < 65535)
+                                if (int.TryParse(strPort, out var _port) && _port > 0 && _port <= 65535)
                                 {
                                     port = _port;
                                 }
-                                var sftp = new SftpClient(new ConnectionInfo(host, port, username, new PasswordAuthenticationMethod(username, password)));
+                                using var sftp = new SftpClient(new ConnectionInfo(host, port, username, new PasswordAuthenticationMethod(username, password)));
                                 sftp.Connect();
 
                                 // RuntimeType and ID are written only after Connect succeeds, so
@@ -105,13 +104,12 @@ namespace dalnefen.Toolkit14
                                     c.RuntimeSettings["ID"] = Guid.NewGuid().ToString();
                                 }
                                 context.AlertCallback(IRuntimeConfigHandlerExtension.Translate("Success", context) + Environment.NewLine);
-                                // Returning here skips the "1:" message below, which is reached
-                                // only after the inner catch reports a failure.
                                 return null;
                             }
                             catch (Exception ex)
                             {
                                 context.AlertCallback(IRuntimeConfigHandlerExtension.Translate("Fail", context) + " " + ex.Message);
+                                return null;
                             }
 
                             context.AlertCallback("1: " + IRuntimeConfigHandlerExtension.Translate("Success", context));

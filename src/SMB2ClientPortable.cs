@@ -17,9 +17,8 @@ namespace dalnefen.Toolkit14
         }
         public static bool IsFile(this SMBLibrary.FileDirectoryInformation info)
         {
-            // A non-directory entry counts as a file only when its Archive attribute is set, so
-            // plain files without that flag are left out.
-            return !info.FileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory) && (info.FileAttributes.HasFlag(SMBLibrary.FileAttributes.Archive));
+            // Every non-directory entry counts as a file, whether or not its Archive attribute is set.
+            return !info.FileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory);
         }
 
         /// <summary>
@@ -45,6 +44,7 @@ namespace dalnefen.Toolkit14
                 {
                     return client;
                 }
+                client.Disconnect();
             }
 
             return null;
@@ -66,17 +66,18 @@ namespace dalnefen.Toolkit14
             {
 
                 c.QueryDirectory(out var fileList, handle, "*", SMBLibrary.FileInformationClass.FileDirectoryInformation);
-                // The directory handle is closed only when the listing has items; the returned
-                // store stays connected for later reads.
+                c.CloseFile(handle);
+                // The returned store stays connected for later reads; an empty or failed listing
+                // disconnects it below.
                 if (fileList.IsNotEmptyItems())
                 {
-                    c.CloseFile(handle);
                     // The "." and ".." entries are dropped so callers see only real children.
                     var fileList2 = fileList.OfType<SMBLibrary.FileDirectoryInformation>().Where(c => c.FileName != ".").Where(c => c.FileName != "..").ToArray();
                     return (fileList2, c);
                 }
             }
 
+            c?.Disconnect();
             return (null, null);
         }
     }

@@ -48,6 +48,10 @@ namespace dalnefen.Toolkit14
             if (this.Client == null)
             {
                 this.Client = SMB2ClientPortable.CreateClient(this.pairs);
+                if (this.Client == null)
+                {
+                    throw new IOException("SMB2 connection or login failed");
+                }
                 // Leading and trailing slashes of either kind are trimmed and backslashes unified,
                 // so "\\Music\\Rock/" yields share "Music" and Path ["Rock"].
                 var paths = this.pairs?.TryGetValue(nameof(this.Path))?.Trim(['/']).Trim(['\\']).Replace('\\', '/').Split('/').ToArray();
@@ -132,6 +136,8 @@ namespace dalnefen.Toolkit14
                 else
                 {
                     var result = SMB2ClientPortable.GetFiles(this.Client, this.TreeConnectPath, this._currentPath);
+                    // Folders need no open store, so the tree connection is released at once.
+                    result.Item2?.Disconnect();
                     if (result.Item1.IsNotEmptyItems())
                     {
                         // Child folders share the client and extend this Path by one segment.

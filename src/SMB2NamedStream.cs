@@ -21,7 +21,7 @@ namespace dalnefen.Toolkit14
         private readonly Func<object> handle;
         public object Parent { get; set; }
 
-        public ContentSource ContentSource => ContentSource.SMB1;
+        public ContentSource ContentSource => ContentSource.SMB;
 
         public bool IsAvailable => true;
 

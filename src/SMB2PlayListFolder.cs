@@ -118,6 +118,8 @@ namespace dalnefen.Toolkit14
                 else
                 {
                     var laa = SMB2ClientPortable.GetFiles(Client, TreeConnectPath, currentPath);
+                    // Folders need no open store, so the tree connection is released at once.
+                    laa.Item2?.Disconnect();
 
                     if (laa.Item1.IsNotEmptyItems())
                     {
@@ -144,6 +146,10 @@ namespace dalnefen.Toolkit14
             if (Client == null)
             {
                 Client = SMB2ClientPortable.CreateClient(pairs);
+                if (Client == null)
+                {
+                    throw new IOException("SMB2 connection or login failed");
+                }
             }
         }
     }

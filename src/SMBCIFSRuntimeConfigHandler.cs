@@ -64,10 +64,10 @@ namespace dalnefen.Toolkit14
                     {
                         localPortString = "8137";
                     }
-                    // Accepted local ports are 1 to 65534; anything unparsable or out of range
+                    // Accepted local ports are 1 to 65535; anything unparsable or out of range
                     // falls back to 8137, so the client local port is always set before the share
                     // is tested.
-                    if (int.TryParse(localPortString, out var parsedLocalPort) && parsedLocalPort < 65535 && parsedLocalPort > 0)
+                    if (int.TryParse(localPortString, out var parsedLocalPort) && parsedLocalPort <= 65535 && parsedLocalPort > 0)
                     {
                         SharpCifs.Config.SetProperty("jcifs.smb.client.lport", $"{parsedLocalPort}");
                     }
@@ -91,11 +91,11 @@ namespace dalnefen.Toolkit14
                                 var url = $"smb://{hostName}/{path}";
                                 if (username.IsNotEmptyItems())
                                 {
-                                    // Credentials are embedded in the URL only when a user name is
-                                    // given, so the stored FullUrl carries them for later folder
+                                    // Credentials are embedded, escaped, in the URL only when a user
+                                    // name is given, so the stored FullUrl carries them for later folder
                                     // and stream access; an empty password still yields
                                     // "user:@host".
-                                    url = $"smb://{username}:{password}@{hostName}/{path}";
+                                    url = $"smb://{Uri.EscapeDataString(username)}:{Uri.EscapeDataString(password ?? "")}@{hostName}/{path}";
                                 }
                                 if (SMBPlayListFolder.Test(url))
                                 {
@@ -119,6 +119,7 @@ namespace dalnefen.Toolkit14
                             catch (Exception ex)
                             {
                                 context.AlertCallback($"{this.Translate("Fail", context)} {ex.Message}");
+                                return null;
                             }
                             context.AlertCallback($"1: {this.Translate("Success", context)}");
                         }

@@ -108,10 +108,12 @@ namespace dalnefen.Toolkit14
                                 }
 
                                 context.AlertCallback($"{this.Translate("Fail", context)}{Environment.NewLine}{serverUrl}");
+                                return null;
                             }
                             catch (Exception ex)
                             {
                                 context.AlertCallback($"{this.Translate("Fail", context)} {ex.Message}");
+                                return null;
                             }
                             context.AlertCallback($"1: {this.Translate("Success", context)}");
                         }

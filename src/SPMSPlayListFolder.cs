@@ -43,7 +43,7 @@ namespace dalnefen.Toolkit14
             _source = new TcpClient();
             _source.Connect(this.RemoteName, Port);
 
-            return (await GetFilesAsync()).FirstOrDefault(c => c.Name == name);
+            return (await GetFilesAsync())?.FirstOrDefault(c => c.Name == name);
         }
 
         public async Task<IReadOnlyList<INamedRandomAccessStream>> GetFilesAsync()

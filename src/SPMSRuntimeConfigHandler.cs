@@ -65,9 +65,10 @@ namespace dalnefen.Toolkit14
                     if (subs.Count > 0)
                     {
                         var im = subs[0];
-                        // The root is the first folder's path with its own name removed. For
-                        // example, "/media/Music" named "Music" gives "/media/".
-                        rootPath = im.MediaFolderPath.Replace(im.MediaItemName, string.Empty);
+                        // The root is the first folder's path with its own, last, name removed. For
+                        // example, "/Music/Music" named "Music" gives "/Music/".
+                        var at = im.MediaFolderPath.LastIndexOf(im.MediaItemName);
+                        rootPath = at < 0 ? im.MediaFolderPath : im.MediaFolderPath.Remove(at);
                     }
                 }
             }
@@ -138,7 +139,7 @@ namespace dalnefen.Toolkit14
                         {
                             try
                             {
-                                var sf = new TcpClient();
+                                using var sf = new TcpClient();
                                 sf.Connect(serverUrl, port);
                                 // If the server info or its Version is null, the lifted comparison
                                 // below is false and the Fail branch runs.
@@ -160,12 +161,14 @@ namespace dalnefen.Toolkit14
                                 else
                                 {
                                     context.AlertCallback($"{IRuntimeConfigHandlerExtension.Translate("Fail", context)}{Environment.NewLine}{serverUrl}");
+                                    return null;
                                 }
 
                             }
                             catch (Exception ex)
                             {
                                 context.AlertCallback($"{IRuntimeConfigHandlerExtension.Translate("Fail", context)} {ex.Message}");
+                                return null;
                             }
 
                             context.AlertCallback($"1: {IRuntimeConfigHandlerExtension.Translate("Success", context)}");

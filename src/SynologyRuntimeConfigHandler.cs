@@ -30,6 +30,7 @@ namespace dalnefen.Toolkit14
             var client = new SynologyClient(url);
             await client.LoginAsync(userName, pw, "");
             var createResult = await client.DownloadStationApi().TaskEndpoint().CreateAsync(new DownloadStationTaskCreateRequest(context.Link.Link,null));
+            await client.LogoutAsync();
             // The create result is returned as a JSON string rather than as the typed response.
             return createResult.ToJSONString(true, true);
         }

@@ -69,7 +69,8 @@ public static class DebridServices
         rd.MapGet("/user", () => new { id = 1, username = "tk", email = "tk@localhost", type = "premium" });
         rd.MapGet("/torrents", (HttpRequest r) => lists["rd"].Select(t => RdTorrent(r, t)));
         rd.MapGet("/torrents/info/{id}", (HttpRequest r, string id) => Find("rd", id) is Added t ? Results.Json(RdTorrent(r, t)) : Results.Json(new { error = "unknown_ressource" }, statusCode: 404));
-        rd.MapPost("/torrents/addMagnet", async (HttpRequest r) => Resolve((await r.ReadFormAsync())["magnet"]) is { } found
+        // addMagnet takes a magnet only, as the service does.
+        rd.MapPost("/torrents/addMagnet", async (HttpRequest r) => (string)(await r.ReadFormAsync())["magnet"] is var magnet && MagnetLink.TryParse(magnet, out _) && Resolve(magnet) is { } found
             ? Results.Json(new { id = Add("rd", found).Id.ToString(), uri = "" }, statusCode: 201) : Results.Json(new { error = "magnet_conversion" }, statusCode: 400));
         rd.MapPut("/torrents/addTorrent", async (HttpRequest r) =>
         {

@@ -5,6 +5,7 @@
 // makes, computed from the files of the data folder it is given (--data DIR) and from its own state.
 // Start: dotnet run --project stubs/StubServer -- --urls http://127.0.0.1:5080 --data DIR [--JackettApiKey KEY]
 //        [--SpmsPort 3320] [--DebridApiKey dk] [--JellyfinUser tk --JellyfinPassword tkpass --JellyfinApiKey jfkey]
+using System.Globalization;
 using System.Net;
 using System.Text;
 
@@ -28,9 +29,9 @@ public static class StubServer
         app.MapGet("/files/{**path}", (string path) =>
             File.Exists(Local(path)) ? Results.File(Local(path), "application/octet-stream", enableRangeProcessing: true) : Results.NotFound());
 
-        // Directory listing pages: rows of class "directory" and "file", each with a "name" link and
-        // a "length" cell.
-        app.MapGet("/list/{**path}", (HttpRequest r, string path) =>
+        // Directory listing pages: rows of class "directory" and "file", each with a "name" link
+        // (relative, as listings give them) and a "length" cell (with thousands separators).
+        app.MapGet("/list/{**path}", (string path) =>
         {
             var dir = Local(path);
             if (!Directory.Exists(dir)) return Results.NotFound();
@@ -38,9 +39,9 @@ public static class StubServer
             var prefix = rel.Length > 0 ? rel.TrimEnd('/') + "/" : "";
             var html = new StringBuilder("<html><body>");
             foreach (var d in Directory.GetDirectories(dir).Order())
-                html.Append($"<div class=\"directory\"><a class=\"name\" href=\"{Base(r)}/list/{prefix}{Path.GetFileName(d)}/\">{WebUtility.HtmlEncode(Path.GetFileName(d))}/</a></div>");
+                html.Append($"<div class=\"directory\"><a class=\"name\" href=\"{Path.GetFileName(d)}/\">{WebUtility.HtmlEncode(Path.GetFileName(d))}/</a></div>");
             foreach (var f in Directory.GetFiles(dir).Order())
-                html.Append($"<div class=\"file\"><a class=\"name\" href=\"{Base(r)}/files/{prefix}{Path.GetFileName(f)}\">{WebUtility.HtmlEncode(Path.GetFileName(f))}</a><span class=\"length\">{new FileInfo(f).Length}</span></div>");
+                html.Append($"<div class=\"file\"><a class=\"name\" href=\"/files/{prefix}{Path.GetFileName(f)}\">{WebUtility.HtmlEncode(Path.GetFileName(f))}</a><span class=\"length\">{new FileInfo(f).Length.ToString("N0", CultureInfo.InvariantCulture)}</span></div>");
             return Results.Content(html.Append("</body></html>").ToString(), "text/html");
         });
 

@@ -29,7 +29,7 @@ public class CloudTests
         Assert.Equal(("ONEDRIVEB", "odrefresh"), (settings["RuntimeType"], settings["RefreshToken"]));
 
         var wrong = OneDrive(token: "bad");
-        Assert.StartsWith("Fail Sign-in refused", (await ExampleHost.TestAsync("TestOneDriveBConnection", wrong)).First());
+        Assert.StartsWith("Fail Sign-in refused", (await ExampleHost.TestAsync("TestOneDriveBConnection", wrong)).Single());
         Assert.False(wrong.ContainsKey("RuntimeType"));
     }
 

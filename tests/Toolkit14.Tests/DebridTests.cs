@@ -50,7 +50,7 @@ public class DebridTests
     [InlineData("Premiumize")]
     public async Task DebridDownloadGivesTheLargestFileOrTheAskedEpisode(string type)
     {
-        foreach (var link in new[] { Magnet, Redirect(Magnet), $"{stub.Url}/files/show.torrent" })
+        foreach (var link in new[] { Magnet, Redirect(Magnet), $"{stub.Url}/files/show.torrent", Redirect($"{stub.Url}/files/show.torrent") })
         {
             var answer = JObject.Parse(await Download(type, link));
             Assert.Equal(("Show.S01E02.mkv", 18L), ((string)answer["InstantName"], (long)answer["InstantSize"]));

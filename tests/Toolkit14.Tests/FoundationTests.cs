@@ -1,5 +1,6 @@
 using dalnefen.ScorpioPlayer.Core;
 using dalnefen.Toolkit14;
+using System.Diagnostics;
 
 namespace Toolkit14.Tests;
 
@@ -48,8 +49,10 @@ public class FoundationTests(StubFixture stub)
         var readme = Assert.Single(await root.GetFilesAsync());
         Assert.Equal(("readme.txt", 11UL), (readme.Name, readme.Size.Value));
 
-        var (_, movie) = await ExampleHost.BrowseAsync("ASPNET", "Movies/a.mkv", settings);
+        var (movies, movie) = await ExampleHost.BrowseAsync("ASPNET", "Movies/a.mkv", settings);
         Assert.Equal("hello movie", System.Text.Encoding.UTF8.GetString(await ExampleHost.ReadAllAsync(movie)));
+        stub.Write("media/Movies/b.mkv", new string('b', 1500));
+        Assert.Equal([11UL, 1500UL], (await movies.GetFilesAsync()).Select(c => c.Size.Value));
 
         var empty = new Dictionary<string, string> { ["URL"] = $"{stub.Url}/list/empty/" };
         Assert.StartsWith("Failed", (await ExampleHost.TestAsync("TestASPNETConnection", empty)).Single());
@@ -76,6 +79,17 @@ public class FoundationTests(StubFixture stub)
         Assert.Equal(["sub"], (await folder.GetPlaylistSubFoldersAsync()).Select(c => c.Name));
         var file = Assert.Single(await folder.GetFilesAsync());
         Assert.Equal("local bytes", System.Text.Encoding.UTF8.GetString(await ExampleHost.ReadAllAsync(file)));
+        File.WriteAllText(Path.Combine(dir.FullName, "g.txt"), "other");
+        var other = (await folder.GetFilesAsync()).Single(c => c.Name == "g.txt");
+        Assert.True(await ((LocalNamedRandomAccessStream)file).DeleteItemsAsync([other]));
+        Assert.Equal(["f.txt"], (await folder.GetFilesAsync()).Select(c => c.Name));
+
+        // An immutable folder cannot be deleted, even by root.
+        var stuck = Directory.CreateDirectory(Path.Combine(dir.FullName, "stuck"));
+        Process.Start("chattr", ["+i", stuck.FullName]).WaitForExit();
+        Assert.False(await folder.DeleteItemsAsync([new LocalPlayListFolder(stuck)]));
+        Process.Start("chattr", ["-i", stuck.FullName]).WaitForExit();
+        stuck.Delete();
 
         Assert.True(await folder.DeleteItemsAsync([new MoviesFinder.FSItem { Path = Path.Combine(dir.FullName, "sub"), IsFolder = true }]));
         Assert.Empty(await folder.GetPlaylistSubFoldersAsync());
@@ -83,6 +97,16 @@ public class FoundationTests(StubFixture stub)
         Assert.Empty(await folder.GetFilesAsync());
         Assert.False(await folder.DeleteItemsAsync(Array.Empty<object>()));
         dir.Delete(true);
+    }
+
+    public interface IProbe { }
+    public abstract class ProbeBase : IProbe { }
+    public class Probe : ProbeBase { }
+
+    [Fact]
+    public void TypeEnumerationCreatesOnlyConcreteClasses()
+    {
+        Assert.IsType<Probe>(Assert.Single(ReflectiveEnumerator.CreateEnumerableOfTypeInstance<IProbe>()));
     }
 
     [Fact]

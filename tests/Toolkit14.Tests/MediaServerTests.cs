@@ -66,7 +66,7 @@ public class MediaServerTests
 
         var old = stub.Write("spfs.version", "1.0.0.0");
         var refused = new Dictionary<string, string> { ["ServerUrl"] = "127.0.0.1", ["ServerPort"] = stub.Port.ToString() };
-        Assert.StartsWith("Fail", (await ExampleHost.TestAsync("TestSPFSConnection", refused)).First());
+        Assert.StartsWith("Fail", (await ExampleHost.TestAsync("TestSPFSConnection", refused)).Single());
         Assert.Null(refused["FullUrl"]);
         File.Delete(old);
 
@@ -86,7 +86,7 @@ public class MediaServerTests
 
         var old = stub.Write("spms.version", "1");
         var refused = new Dictionary<string, string> { ["ServerHost"] = "127.0.0.1", ["ServerPort"] = stub.SpmsPort.ToString() };
-        Assert.StartsWith("Fail", (await ExampleHost.TestAsync("TestSPMSConnection", refused)).First());
+        Assert.StartsWith("Fail", (await ExampleHost.TestAsync("TestSPMSConnection", refused)).Single());
         Assert.False(refused.ContainsKey("RuntimeType"));
         File.Delete(old);
     }
@@ -108,5 +108,10 @@ public class MediaServerTests
 
         var (dynamic, _) = await ExampleHost.BrowseAsync("DynamicAccesssor", "Movies", new(pairs) { ["DynamicType"] = "SPMS" });
         Assert.Equal(["m.mkv"], (await dynamic.GetFilesAsync()).Select(c => c.Name));
+
+        var empty = Directory.CreateDirectory(Path.Combine(stub.Data, "spms", "Empty"));
+        var (emptyFolder, _) = await ExampleHost.BrowseAsync("SPMS", "Empty", pairs);
+        Assert.Null(await emptyFolder.GetFileAsync("m.mkv"));
+        empty.Delete();
     }
 }

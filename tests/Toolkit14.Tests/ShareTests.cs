@@ -16,9 +16,9 @@ public class ShareTests
         File.WriteAllText(Path.Combine(Share, "Movies", "m.mkv"), "share movie bytes");
         File.WriteAllText(Path.Combine(Share, "top.txt"), "top file");
         File.WriteAllText(Path.Combine(Share, ".secret"), "hidden");
-        // Samba shows a file's Archive attribute from its owner-execute bit.
+        // Samba shows a file's Archive attribute from its owner-execute bit; these files have none.
         foreach (var file in Directory.GetFiles(Share, "*", SearchOption.AllDirectories))
-            File.SetUnixFileMode(file, File.GetUnixFileMode(file) | UnixFileMode.UserExecute);
+            File.SetUnixFileMode(file, File.GetUnixFileMode(file) & ~UnixFileMode.UserExecute);
     }
 
     static Dictionary<string, string> Sftp(string password = "tkpass") =>
@@ -32,7 +32,7 @@ public class ShareTests
         Assert.Equal("SFTP", settings["RuntimeType"]);
 
         var wrong = Sftp("bad");
-        Assert.StartsWith("Fail Permission denied", (await ExampleHost.TestAsync("TestSFTPConnection", wrong)).First());
+        Assert.StartsWith("Fail Permission denied", (await ExampleHost.TestAsync("TestSFTPConnection", wrong)).Single());
         Assert.False(wrong.ContainsKey("RuntimeType"));
     }
 

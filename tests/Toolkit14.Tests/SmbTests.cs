@@ -48,8 +48,12 @@ public class SmbTests
         Assert.StartsWith("Success", (await ExampleHost.TestAsync("TestSMBConnection", settings)).Single());
         Assert.Equal(Cifs["FullUrl"], settings["FullUrl"]);
         var wrong = new Dictionary<string, string>(Smb2("bad")) { ["Path"] = "share" };
-        Assert.StartsWith("Fail STATUS_LOGON_FAILURE", (await ExampleHost.TestAsync("TestSMBConnection", wrong)).First());
+        Assert.StartsWith("Fail STATUS_LOGON_FAILURE", (await ExampleHost.TestAsync("TestSMBConnection", wrong)).Single());
         Assert.False(wrong.ContainsKey("FullUrl"));
+        var marks = new Dictionary<string, string> { ["HostName"] = "127.0.0.1", ["UserName"] = "tk2", ["Password"] = "p@ss:w/rd", ["Path"] = "share" };
+        Assert.StartsWith("Success", (await ExampleHost.TestAsync("TestSMBConnection", marks)).Single());
+        var (_, marked) = await ExampleHost.BrowseAsync("SMBCIFS", "Movies/m.mkv", marks);
+        Assert.Equal("share movie bytes", Encoding.UTF8.GetString(await ExampleHost.ReadAllAsync(marked)));
 
         var (root, movie) = await ExampleHost.BrowseAsync("SMBCIFS", "Movies/m.mkv", Cifs);
         Assert.Equal("share movie bytes", Encoding.UTF8.GetString(await ExampleHost.ReadAllAsync(movie)));
@@ -67,6 +71,8 @@ public class SmbTests
         Assert.StartsWith("Success", (await ExampleHost.TestAsync("TestDynamicAccesssorConnection", settings)).Single());
         Assert.Equal("DynamicAccesssor", settings["RuntimeType"]);
         Assert.StartsWith("Failed", (await ExampleHost.TestAsync("TestDynamicAccesssorConnection", Smb2())).Single());
+        var refused = new Dictionary<string, string>(Smb2("bad")) { ["DynamicType"] = "SMB2" };
+        Assert.Equal("SMB2 connection or login failed", (await ExampleHost.TestAsync("TestDynamicAccesssorConnection", refused)).Single());
 
         var (_, movie) = await ExampleHost.BrowseAsync("DynamicAccesssor", "share/Movies/m.mkv", settings);
         Assert.Equal("share movie bytes", Encoding.UTF8.GetString(await ExampleHost.ReadAllAsync(movie)));
