@@ -22,7 +22,7 @@ namespace dalnefen.Toolkit14
         }
 
         /// <summary>
-        /// Reads connection settings from the dictionary and returns a logged-in client, or null
+        /// Reads connection settings from the dictionary and returns a logged-in client, or throws
         /// when connecting or login fails; ID and Path are read but not used here.
         /// </summary>
         public static SMBLibrary.Client.SMB2Client CreateClient(Dictionary<string, string> pairs)
@@ -47,7 +47,7 @@ namespace dalnefen.Toolkit14
                 client.Disconnect();
             }
 
-            return null;
+            throw new IOException("SMB2 connection or login failed");
         }
 
         /// <summary>

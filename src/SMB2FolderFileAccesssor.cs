@@ -48,10 +48,6 @@ namespace dalnefen.Toolkit14
             if (this.Client == null)
             {
                 this.Client = SMB2ClientPortable.CreateClient(this.pairs);
-                if (this.Client == null)
-                {
-                    throw new IOException("SMB2 connection or login failed");
-                }
                 // Leading and trailing slashes of either kind are trimmed and backslashes unified,
                 // so "\\Music\\Rock/" yields share "Music" and Path ["Rock"].
                 var paths = this.pairs?.TryGetValue(nameof(this.Path))?.Trim(['/']).Trim(['\\']).Replace('\\', '/').Split('/').ToArray();

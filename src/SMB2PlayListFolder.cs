@@ -146,10 +146,6 @@ namespace dalnefen.Toolkit14
             if (Client == null)
             {
                 Client = SMB2ClientPortable.CreateClient(pairs);
-                if (Client == null)
-                {
-                    throw new IOException("SMB2 connection or login failed");
-                }
             }
         }
     }
