@@ -119,7 +119,7 @@ namespace dalnefen.Toolkit14
                 // A row without a length cell becomes size 0 and is filtered out later; lengths may
                 // carry thousands separators, e.g. "1,234". A relative href is resolved against the
                 // page's address.
-                return cells.Select(m => new WebItem { Name = m.Children.FirstOrDefault(c => c.ClassName == "name")?.InnerHtml, Url = (m.Children.FirstOrDefault(c => c.ClassName == "name") as IHtmlAnchorElement)?.Href, Size = long.Parse(m.Children.FirstOrDefault(c => c.ClassName == "length")?.InnerHtml ?? "0", NumberStyles.AllowThousands, CultureInfo.InvariantCulture) }).ToArray();
+                return cells.Select(m => new WebItem { Name = m.Children.FirstOrDefault(c => c.ClassName == "name")?.TextContent, Url = (m.Children.FirstOrDefault(c => c.ClassName == "name") as IHtmlAnchorElement)?.Href, Size = long.Parse(m.Children.FirstOrDefault(c => c.ClassName == "length")?.InnerHtml ?? "0", NumberStyles.AllowThousands, CultureInfo.InvariantCulture) }).ToArray();
             }
             catch (Exception)
             {
@@ -141,7 +141,7 @@ namespace dalnefen.Toolkit14
                 var cellSelector = ".directory";
                 var cells = document.QuerySelectorAll(cellSelector);
 
-                var cells2 = cells.Select(c => new WebItem { Name = c.Children.FirstOrDefault(e => e.ClassName == "name")?.InnerHtml, Url = (c.Children.FirstOrDefault(e => e.ClassName == "name") as IHtmlAnchorElement)?.Href, Size = -1 }).ToArray();
+                var cells2 = cells.Select(c => new WebItem { Name = c.Children.FirstOrDefault(e => e.ClassName == "name")?.TextContent, Url = (c.Children.FirstOrDefault(e => e.ClassName == "name") as IHtmlAnchorElement)?.Href, Size = -1 }).ToArray();
 
                 return cells2;
             }

@@ -53,6 +53,9 @@ public class FoundationTests(StubFixture stub)
         Assert.Equal("hello movie", System.Text.Encoding.UTF8.GetString(await ExampleHost.ReadAllAsync(movie)));
         stub.Write("media/Movies/b.mkv", new string('b', 1500));
         Assert.Equal([11UL, 1500UL], (await movies.GetFilesAsync()).Select(c => c.Size.Value));
+        stub.Write("media/Tom & Jerry/Tom & Jerry.mkv", "cartoon");
+        var (_, cartoon) = await ExampleHost.BrowseAsync("ASPNET", "Tom & Jerry/Tom & Jerry.mkv", settings);
+        Assert.Equal("cartoon", System.Text.Encoding.UTF8.GetString(await ExampleHost.ReadAllAsync(cartoon)));
 
         var empty = new Dictionary<string, string> { ["URL"] = $"{stub.Url}/list/empty/" };
         Assert.StartsWith("Failed", (await ExampleHost.TestAsync("TestASPNETConnection", empty)).Single());
