@@ -1,96 +1,113 @@
+using dalnefen.ScorpioPlayer.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
-using dalnefen.ScorpioPlayer.Core;
 
 namespace dalnefen.Toolkit14
 {
-    public class DeleteItems
-    {
-        public string[] Files { get; set; }
-        public string[] Folders { get; set; }
-    }
-
     /// <summary>
-    /// Playlist folder view over an AllDebrid accessor; names, paths and folder state all come from
-    /// the accessor.
+    /// Playlist folder over a Real-Debrid path, set up with client credentials and an
+    /// access/refresh token pair.
     /// </summary>
-    public class ALLDEBRIDPlaylistFolder : IPlayListFolder
+    public class REALDEBRIDPlaylistFolder : IPlayListFolder, IMediaFolderItem, IMediaItem
     {
-        private ALLDEBRIDFolderFileAccesssor accessor;
+        REALDEBRIDFolderFileAccesssor accessor;
         public bool IsRoot { get; set; }
 
-        public ALLDEBRIDPlaylistFolder(string client_id, string client_secret, string path)
+        public REALDEBRIDPlaylistFolder(string client_id, string client_secret, string access_token
+           , string refresh_token, string path)
         {
-            accessor = new ALLDEBRIDFolderFileAccesssor(client_id, client_secret, path);
-        }
-        public ALLDEBRIDPlaylistFolder(ALLDEBRIDFolderFileAccesssor access)
-        {
-            accessor = access;
+            accessor = new REALDEBRIDFolderFileAccesssor(client_id, client_secret, access_token
+           , refresh_token, path);
         }
 
-        public ContentSource ContentSource => ContentSource.ALLDEBRID;
+        public REALDEBRIDPlaylistFolder(REALDEBRIDFolderFileAccesssor access)
+        {
+            this.accessor = access;
+        }
+        public ContentSource ContentSource => ContentSource.REALDEBRID;
 
         public object Source => accessor.MediaFolderPath;
 
         public string Name => accessor.Name;
-
         public string MediaFolderPath => accessor.MediaFolderPath;
 
         public string MediaItemName => accessor.MediaItemName;
 
         public bool IsFolder => accessor.IsFolder;
+        public bool CacheImageAllLoadCompleted
+        {
+            get;set;
+        }
 
-        public bool CacheImageAllLoadCompleted { get; set; }
+        public bool HasSubFolder
+        {
+            get;set;
+        }
+
+        public bool HasSubFolderAndHasFiles
+        {
+            get;set;
+        }
 
         /// <summary>
-        /// Matches by exact, case-sensitive name against the full file list, so each call re-lists
-        /// the folder.
+        /// Fetches a download link for every file before matching the name, so a lookup costs one
+        /// link request per file.
         /// </summary>
         public async Task<INamedRandomAccessStream> GetFileAsync(string name)
         {
-            var res = (await GetFilesAsync())?.FirstOrDefault(c => c.Name == name);
-            return res;
+            return (await GetFilesAsync())?.FirstOrDefault(c => c.Name == name);
         }
 
+        /// <summary>
+        /// Unlike the Premiumize folder, links are resolved eagerly and one after another while
+        /// listing.
+        /// </summary>
         public async Task<IReadOnlyList<INamedRandomAccessStream>> GetFilesAsync()
         {
-            var playItems = await this.accessor.GetMediaFileItemsAsync();
-
-            if (playItems.IsNotEmptyItems())
+            var items = await accessor.GetMediaFileItemsAsync();
+            if (items.IsNotEmptyItems())
             {
-                List<HttpNamedStream> lists = new List<HttpNamedStream>();
-                foreach (var item in playItems)
+                var fs = new List<HttpNamedStream>();
+                foreach (var item in items)
                 {
-                    // Items without a download link or without a known size are left out of the
-                    // list.
-                    if (item is IHasDownloadLink dLink && item is INamedRandomAccessStream play && play.Size is ulong size)
+                    if (item is IHasDownloadLink t)
                     {
-                        lists.Add(new HttpNamedStream(null, size, play.Name)
+                        // Items whose link comes back empty are skipped, so the result may hold
+                        // fewer files than the accessor returned.
+                        var durl = await t.GetDownloadLinkAsync();
+                        if (durl.IsNotEmptyItems())
                         {
-                            UrlCallback = async () =>
+                            if (item is INamedRandomAccessStream a)
                             {
-                                return await dLink.GetDownloadLinkAsync();
+                                // Size is required because HttpNamedStream is built with a fixed
+                                // length; items without a size are dropped even after their link
+                                // was fetched.
+                                if (a.Size.HasValue)
+                                {
+                                    fs.Add(new HttpNamedStream(durl, a.Size.Value, a.Name));
+                                }
                             }
-                        });
+                        }
                     }
                 }
-                return lists;
+                return fs;
             }
-            // Returns null, not an empty list, when the accessor has no items; callers use
-            // null-conditional access.
             return null;
         }
 
+
+        /// <summary>
+        /// Child accessors become child folders; null when there are none.
+        /// </summary>
         public async Task<IReadOnlyList<IPlayListFolder>> GetPlaylistSubFoldersAsync()
         {
-            var subFolders = await this.accessor.GetMediaFolderItemsAsync();
-            if (subFolders.IsNotEmptyItems())
+            var items = await accessor.GetMediaFolderItemsAsync();
+            if (items.IsNotEmptyItems())
             {
-                // Only child accessors of the AllDebrid type become subfolders; other item types
-                // are dropped.
-                return subFolders.OfType<ALLDEBRIDFolderFileAccesssor>().Select(c => new ALLDEBRIDPlaylistFolder(c)).ToArray();
+                return items.OfType<REALDEBRIDFolderFileAccesssor>().Select(c => new REALDEBRIDPlaylistFolder(c)).ToArray();
             }
             return null;
         }
