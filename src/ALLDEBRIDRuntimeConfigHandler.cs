@@ -17,8 +17,7 @@ namespace dalnefen.Toolkit14
         public ScorpioPlayer.Core.IPlayListFolder CreateRootFolder(PlayListFolderRuntimeConfigHandlerContext context)
         {
             return new ALLDEBRIDPlaylistFolder(new ALLDEBRIDFolderFileAccesssor(context.Pairs?.TryGetValue("ClientId"),
-                context.Pairs?.TryGetValue("APIKey"))
-            { })
+                context.Pairs?.TryGetValue("APIKey")))
             {
                 IsRoot = true,
             };
@@ -27,8 +26,7 @@ namespace dalnefen.Toolkit14
         public async Task<string> DownloadAsync(DownloadRuntimeConfigHandlerContext context)
         {
             var fileAccesssor = new ALLDEBRIDFolderFileAccesssor(context.Pairs?.TryGetValue("ClientId"),
-                context.Pairs?.TryGetValue("APIKey"))
-            { };
+                context.Pairs?.TryGetValue("APIKey"));
             return await fileAccesssor.DownloadAsync(context.Link);
         }
 

@@ -33,9 +33,9 @@ namespace dalnefen.Toolkit14
             if (context?.Link?.KeepInstantOnly ?? false) { return null; }
             // Reads the URL and key that the connection test saved as JSON under "Config", so the
             // test must have succeeded first.
-            var servers = context.Pairs?.TryGetValue("Config").FromJSONObject<KeyUrl>();
-            var url = servers.Url;
-            var key = servers.Key;
+            var config = context.Pairs?.TryGetValue("Config").FromJSONObject<KeyUrl>();
+            var url = config.Url;
+            var key = config.Key;
             var aria2 = new AriaManager(url, key);
             var gid = await aria2.AddUriAsync(context.Link.Link);
             // The caller gets back a JSON object holding the gid aria2 returned; an empty gid
@@ -61,14 +61,14 @@ namespace dalnefen.Toolkit14
                 try
                 {
                     c.Indicator?.Start();
-                    var ID = c.RuntimeSettings?.TryGetValue("ID");
+                    var id = c.RuntimeSettings?.TryGetValue("ID");
                     var host = c.RuntimeSettings?.TryGetValue("Host");
                     var port = c.RuntimeSettings?.TryGetValue("Port");
                     // Defaults: port 6800, path "jsonrpc", plain http. Leading and trailing
                     // slashes are trimmed from the path so the URL below has exactly one slash
                     // before it.
                     if (port.IsEmptyItems()) { port = "6800"; }
-                    var SecretToken = c.RuntimeSettings?.TryGetValue("SecretToken");
+                    var secretToken = c.RuntimeSettings?.TryGetValue("SecretToken");
                     var path = c.RuntimeSettings?.TryGetValue("Path");
                     if (path.IsEmptyItems()) { path = "jsonrpc"; }
                     path = path.Trim('/');
@@ -82,7 +82,7 @@ namespace dalnefen.Toolkit14
                         // Only a port from 1 to 65535 is taken; anything else falls back to 6800.
                         if (int.TryParse(port, out var i) && i > 0 && i <= 65535) { parsedPort = i; }
                         var baseurl = $"{protocol}://{host}:{parsedPort}/{path}";
-                        var key = (SecretToken ?? "");
+                        var key = (secretToken ?? "");
                         var aria2 = new AriaManager(baseurl, key);
                         // A cheap read-only call that proves both reachability and the secret
                         // token before anything is saved.
@@ -93,7 +93,7 @@ namespace dalnefen.Toolkit14
                             c.RuntimeSettings["Config"] = new KeyUrl() { Key = key, Url = baseurl }.ToJSONString();
                             // An existing ID is kept so retesting an entry updates it instead of
                             // creating a new one.
-                            if (ID.IsEmptyItems()) { c.RuntimeSettings["ID"] = Guid.NewGuid().ToString(); }
+                            if (id.IsEmptyItems()) { c.RuntimeSettings["ID"] = Guid.NewGuid().ToString(); }
                             context.AlertCallback(Translate("Success", context) + Environment.NewLine);
                             return null;
                         }
@@ -101,9 +101,9 @@ namespace dalnefen.Toolkit14
                     // Also reached when Host is empty, without any network call.
                     context.AlertCallback("1: " + Translate("Failed", context));
                 }
-                catch (Exception Exception)
+                catch (Exception ex)
                 {
-                    context.AlertCallback(Exception.Message);
+                    context.AlertCallback(ex.Message);
                 }
                 finally
                 {

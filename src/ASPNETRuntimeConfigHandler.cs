@@ -70,7 +70,7 @@ namespace dalnefen.Toolkit14
                 try
                 {
                     c.Indicator?.Start();
-                    var ID = c.RuntimeSettings?.TryGetValue("ID");
+                    var id = c.RuntimeSettings?.TryGetValue("ID");
                     var link = c.RuntimeSettings?.TryGetValue("URL");
                     // An empty URL is only filled in while a debugger is attached; it is also
                     // written back into the settings.
@@ -82,7 +82,7 @@ namespace dalnefen.Toolkit14
                         {
                             c.RuntimeSettings["RuntimeType"] = RuntimeType;
                             // An existing ID is kept so retesting updates the same entry.
-                            if (ID.IsEmptyItems()) { c.RuntimeSettings["ID"] = Guid.NewGuid().ToString(); }
+                            if (id.IsEmptyItems()) { c.RuntimeSettings["ID"] = Guid.NewGuid().ToString(); }
                             context.AlertCallback(Translate("Success", context) + Environment.NewLine);
                             return null;
                         }
@@ -90,9 +90,9 @@ namespace dalnefen.Toolkit14
                     // Reached both for an empty URL and for a page without listing entries.
                     context.AlertCallback(Translate("Failed", context) + Environment.NewLine);
                 }
-                catch (Exception Exception)
+                catch (Exception ex)
                 {
-                    context.AlertCallback(Exception.Message);
+                    context.AlertCallback(ex.Message);
                 }
                 finally
                 {

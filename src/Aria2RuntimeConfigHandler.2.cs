@@ -76,9 +76,9 @@ namespace dalnefen.Toolkit14
                     {
                         var portInt = 6800;
                         // 0, negative values and values above 65535 fall back to 6800.
-                        if (int.TryParse(portString, out var _tempPortInt) && _tempPortInt > 0 && _tempPortInt <= 65535)
+                        if (int.TryParse(portString, out var parsedPort) && parsedPort > 0 && parsedPort <= 65535)
                         {
-                            portInt = _tempPortInt;
+                            portInt = parsedPort;
                         }
                         var url = $"{httpHead}://{host}:{portInt}/{path}";
                         var key = secretToken??"";

@@ -44,11 +44,11 @@ namespace dalnefen.Toolkit14
         /// with no content fails the test. Both lists are always fetched, even when files alone
         /// would decide.
         /// </summary>
-        internal static async Task<bool> TestDynamicAccessorAsync(Dictionary<string, string> link)
+        internal static async Task<bool> TestDynamicAccessorAsync(Dictionary<string, string> pairs)
         {
-            var iptv = new DynamicFolderFileAccesssor(link);
-            var files = await iptv.GetMediaFileItemsAsync();
-            var folders = await iptv.GetMediaFolderItemsAsync();
+            var accessor = new DynamicFolderFileAccesssor(pairs);
+            var files = await accessor.GetMediaFileItemsAsync();
+            var folders = await accessor.GetMediaFolderItemsAsync();
             if (files.IsNotEmptyItems() || folders.IsNotEmptyItems()) { return true; }
 
             return false;
@@ -61,7 +61,7 @@ namespace dalnefen.Toolkit14
                 try
                 {
                     c.Indicator?.Start();
-                    var ID = c.RuntimeSettings?.TryGetValue("ID");
+                    var id = c.RuntimeSettings?.TryGetValue("ID");
                     var dynamicType = c.RuntimeSettings?.TryGetValue("DynamicType");
                     // Without DynamicType there is nothing to build an accessor from, so the test
                     // fails at once.
@@ -76,16 +76,16 @@ namespace dalnefen.Toolkit14
                             // entries will not map back to this handler.
                             c.RuntimeSettings["RuntimeType"] = "DynamicAccesssor";
                             // An existing ID is kept so retesting updates the same entry.
-                            if (ID.IsEmptyItems()) { c.RuntimeSettings["ID"] = Guid.NewGuid().ToString(); }
+                            if (id.IsEmptyItems()) { c.RuntimeSettings["ID"] = Guid.NewGuid().ToString(); }
                             context.AlertCallback(Translate("Success", context) + Environment.NewLine);
                             return null;
                         }
                     }
                     context.AlertCallback(Translate("Failed", context) + Environment.NewLine);
                 }
-                catch (Exception Exception)
+                catch (Exception ex)
                 {
-                    context.AlertCallback(Exception.Message);
+                    context.AlertCallback(ex.Message);
                 }
                 finally
                 {

@@ -14,12 +14,12 @@ namespace dalnefen.Toolkit14
         {
             // Reads the saved FullUrl, the address stored only after a connection test succeeds,
             // not the raw ServerUrl setting.
-            var Url = context?.Pairs?.TryGetValue("FullUrl");
-            var API = context?.Pairs?.TryGetValue("APIKey");
-            var UserName = context?.Pairs?.TryGetValue("UserName");
-            var Password = context?.Pairs?.TryGetValue("Password");
+            var url = context?.Pairs?.TryGetValue("FullUrl");
+            var apiKey = context?.Pairs?.TryGetValue("APIKey");
+            var userName = context?.Pairs?.TryGetValue("UserName");
+            var password = context?.Pairs?.TryGetValue("Password");
 
-            return new EMBYPlaylistFolder(Url, UserName, Password, API){ IsRoot = true };
+            return new EMBYPlaylistFolder(url, userName, password, apiKey){ IsRoot = true };
         }
 
         public async Task<string> DownloadAsync(DownloadRuntimeConfigHandlerContext context)
@@ -30,15 +30,15 @@ namespace dalnefen.Toolkit14
         public async Task<ScorpioPlayer.Core.INamedRandomAccessStream> CreatePlaybackStreamAsync(CreateStreamRuntimeConfigHandlerContext context)
         {
             // The file key is used as the item id, so the server is asked for this one item only.
-            var File = context.TheFile.Key;
-            var Url = context?.Pairs?.TryGetValue("FullUrl");
-            var API = context?.Pairs?.TryGetValue("APIKey");
-            var UserName = context?.Pairs?.TryGetValue("UserName");
-            var Password = context?.Pairs?.TryGetValue("Password");
-            var fileItemsAsks = await new JellyfinFolderFileAccesssor(Url, UserName, Password, API){ ContentSource = ScorpioPlayer.Core.ContentSource.EMBY, ItemIds = File.AsArrayEX()}.GetMediaFileItemsAsync();
+            var key = context.TheFile.Key;
+            var url = context?.Pairs?.TryGetValue("FullUrl");
+            var apiKey = context?.Pairs?.TryGetValue("APIKey");
+            var userName = context?.Pairs?.TryGetValue("UserName");
+            var password = context?.Pairs?.TryGetValue("Password");
+            var fileItems = await new JellyfinFolderFileAccesssor(url, userName, password, apiKey){ ContentSource = ScorpioPlayer.Core.ContentSource.EMBY, ItemIds = key.AsArrayEX()}.GetMediaFileItemsAsync();
 
             // Null when the server returns nothing for the id or the item is not a stream.
-            return fileItemsAsks.FirstOrDefault() as ScorpioPlayer.Core.INamedRandomAccessStream;
+            return fileItems.FirstOrDefault() as ScorpioPlayer.Core.INamedRandomAccessStream;
         }
 
         public void InitDelegateMediaCategorizer()
@@ -63,12 +63,12 @@ namespace dalnefen.Toolkit14
 
         public ScorpioPlayer.Core.IPlayListFolder CreateRootFolder(PlayListFolderRuntimeConfigHandlerContext context)
         {
-            var Url = context?.Pairs?.TryGetValue("FullUrl");
-            var API = context?.Pairs?.TryGetValue("APIKey");
-            var UserName = context?.Pairs?.TryGetValue("UserName");
-            var Password = context?.Pairs?.TryGetValue("Password");
+            var url = context?.Pairs?.TryGetValue("FullUrl");
+            var apiKey = context?.Pairs?.TryGetValue("APIKey");
+            var userName = context?.Pairs?.TryGetValue("UserName");
+            var password = context?.Pairs?.TryGetValue("Password");
 
-            return new JELLYFINPlaylistFolder(Url, UserName, Password, API){ IsRoot = true };
+            return new JELLYFINPlaylistFolder(url, userName, password, apiKey){ IsRoot = true };
         }
 
         public async Task<string> DownloadAsync(DownloadRuntimeConfigHandlerContext context)
@@ -78,14 +78,14 @@ namespace dalnefen.Toolkit14
 
         public async Task<ScorpioPlayer.Core.INamedRandomAccessStream> CreatePlaybackStreamAsync(CreateStreamRuntimeConfigHandlerContext context)
         {
-            var File = context.TheFile.Key;
-            var Url = context?.Pairs?.TryGetValue("FullUrl");
-            var API = context?.Pairs?.TryGetValue("APIKey");
-            var UserName = context?.Pairs?.TryGetValue("UserName");
-            var Password = context?.Pairs?.TryGetValue("Password");
-            var fileItemsAsks = await new JellyfinFolderFileAccesssor(Url, UserName, Password, API){ ContentSource = ScorpioPlayer.Core.ContentSource.JELLYFIN, ItemIds = File.AsArrayEX()}.GetMediaFileItemsAsync();
+            var key = context.TheFile.Key;
+            var url = context?.Pairs?.TryGetValue("FullUrl");
+            var apiKey = context?.Pairs?.TryGetValue("APIKey");
+            var userName = context?.Pairs?.TryGetValue("UserName");
+            var password = context?.Pairs?.TryGetValue("Password");
+            var fileItems = await new JellyfinFolderFileAccesssor(url, userName, password, apiKey){ ContentSource = ScorpioPlayer.Core.ContentSource.JELLYFIN, ItemIds = key.AsArrayEX()}.GetMediaFileItemsAsync();
 
-            return fileItemsAsks.FirstOrDefault() as ScorpioPlayer.Core.INamedRandomAccessStream;
+            return fileItems.FirstOrDefault() as ScorpioPlayer.Core.INamedRandomAccessStream;
         }
 
         public void InitDelegateMediaCategorizer()
@@ -132,54 +132,54 @@ namespace dalnefen.Toolkit14
             {
                 c.Indicator?.Start();
 
-                var NativeID = c?.RuntimeSettings?.TryGetValue("ID");
-                var NativeUrl = c?.RuntimeSettings?.TryGetValue("ServerUrl");
-                var NativeKey = c?.RuntimeSettings?.TryGetValue("APIKey");
+                var id = c?.RuntimeSettings?.TryGetValue("ID");
+                var serverUrl = c?.RuntimeSettings?.TryGetValue("ServerUrl");
+                var apiKey = c?.RuntimeSettings?.TryGetValue("APIKey");
                 // These two lookups have no null check on RuntimeSettings, unlike their
                 // neighbours.
-                var NativeUser = c?.RuntimeSettings.TryGetValue("UserName");
-                var NativePassword = c?.RuntimeSettings.TryGetValue("Password");
-                var NativePort = c?.RuntimeSettings?.TryGetValue("ServerPort");
+                var userName = c?.RuntimeSettings.TryGetValue("UserName");
+                var password = c?.RuntimeSettings.TryGetValue("Password");
+                var serverPort = c?.RuntimeSettings?.TryGetValue("ServerPort");
                 // An empty port falls back to the default, 8096 for both server kinds.
-                if(NativePort.IsEmptyItems() == true)
+                if(serverPort.IsEmptyItems() == true)
                 {
-                    NativePort = defaultPort.ToString();
+                    serverPort = defaultPort.ToString();
                 }
-                var NativeKkKey = c?.RuntimeSettings?.TryGetValue("ServerKey");
-                var NativeHTTPSValue = c?.RuntimeSettings?.TryGetValue("UseHttps");
-                if(NativeHTTPSValue.IsEmptyItems() == true)
+                var serverKey = c?.RuntimeSettings?.TryGetValue("ServerKey");
+                var useHttpsString = c?.RuntimeSettings?.TryGetValue("UseHttps");
+                if(useHttpsString.IsEmptyItems() == true)
                 {
-                    NativeHTTPSValue = "False";
+                    useHttpsString = "False";
                 }
-                var NativeHTTPS = "http";
-                var UseNativeHTTPS = false;
+                var protocol = "http";
+                var useHttps = false;
                 // Any value that does not parse as true, including bad text, gives http.
-                if(bool.TryParse(NativeHTTPSValue, out UseNativeHTTPS) == true && UseNativeHTTPS == true)
+                if(bool.TryParse(useHttpsString, out useHttps) == true && useHttps == true)
                 {
-                    NativeHTTPS = "https";
+                    protocol = "https";
                 }
-                if(NativeUrl.IsNotEmptyItems() == true)
+                if(serverUrl.IsNotEmptyItems() == true)
                 {
                     // FullUrl is cleared before probing, so a failed test leaves no old address
                     // behind.
                     c.RuntimeSettings["FullUrl"] = null;
 
-                    if(Uri.TryCreate(NativeUrl, UriKind.Absolute, out var uri) == true)
+                    if(Uri.TryCreate(serverUrl, UriKind.Absolute, out var uri) == true)
                     {
-                        NativeUrl = $"{NativeHTTPS}://{uri.Host}:{NativePort}";
+                        serverUrl = $"{protocol}://{uri.Host}:{serverPort}";
                     }
                     else
                     {
-                        NativeUrl = $"{NativeHTTPS}://{NativeUrl}:{NativePort}";
+                        serverUrl = $"{protocol}://{serverUrl}:{serverPort}";
                     }
                     // The returned name list stands in as "version" in the success message.
-                    var version = await IsServerValidAsync(NativeUrl, NativeUser, NativePassword, NativeKey);
+                    var version = await IsServerValidAsync(serverUrl, userName, password, apiKey);
 
                     if(version.IsNotEmptyItems() == true)
                     {
-                        c.RuntimeSettings["FullUrl"] = NativeUrl;
+                        c.RuntimeSettings["FullUrl"] = serverUrl;
                         c.RuntimeSettings["RuntimeType"] = RuntimeType;
-                        if(NativeID.IsEmptyItems() == true)
+                        if(id.IsEmptyItems() == true)
                         {
                             c.RuntimeSettings["ID"] = Guid.NewGuid().ToString();
                         }
@@ -188,12 +188,9 @@ namespace dalnefen.Toolkit14
                     }
                     else
                     {
-                        context.AlertCallback($"{"Fail".Translate(context)}{Environment.NewLine}{NativeUrl}");
+                        context.AlertCallback($"{"Fail".Translate(context)}{Environment.NewLine}{serverUrl}");
                     }
                 }
-                
-                NativeID = null;
-                NativeUrl = null;
             }
             catch (Exception ex)
             {

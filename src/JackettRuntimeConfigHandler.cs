@@ -51,23 +51,23 @@ namespace dalnefen.Toolkit14
                     {
                         https = "False";
                     }
-                    var uri = "http";
+                    var scheme = "http";
                     // Any UseHttps value that does not parse as true, such as "yes", keeps plain
                     // http.
                     if (bool.TryParse(https, out var result) && result)
                     {
-                        uri = "https";
+                        scheme = "https";
                     }
                     if (host.IsNotEmptyItems())
                     {
-                        string str = $"{uri}://{host}:{port}/api/v2.0/indexers/all/results?apikey={apikey}";
+                        string url = $"{scheme}://{host}:{port}/api/v2.0/indexers/all/results?apikey={apikey}";
                         // The test passes on any non-empty response body, whatever its content.
-                        if ((await str.GetUrlStringAsync()).IsNotEmptyItems())
+                        if ((await url.GetUrlStringAsync()).IsNotEmptyItems())
                         {
                             c.RuntimeSettings["RuntimeType"] = "JACKETT";
                             // The full query URL, key included, is stored as the source URL on
                             // success.
-                            c.RuntimeSettings["URL"] = str;
+                            c.RuntimeSettings["URL"] = url;
                             if (id.IsEmptyItems())
                             {
                                 c.RuntimeSettings["ID"] = Guid.NewGuid().ToString();

@@ -17,19 +17,16 @@ namespace dalnefen.Toolkit14
         public string RuntimeType => "NFS";
         public IPlayListFolder CreateRootFolder(PlayListFolderRuntimeConfigHandlerContext context)
         {
-            var id = context.Pairs?.TryGetValue("ID");
-            var hostName = context.Pairs?.TryGetValue("HostName");
             // A missing or disconnected client yields a null root folder instead of an exception.
-            if (context.Pairs?.TryGetNFSClient(context.Container) is INFSClientWrapper nFSClientWrapper
-                && nFSClientWrapper.IsConnected)
+            if (context.Pairs?.TryGetNFSClient(context.Container) is INFSClientWrapper client
+                && client.IsConnected)
             {
                 // The factory lets the bridge fetch a client again from the same settings and
                 // container after creation.
-                var result = new NFS2PlaylistFolder(new NFS2FolderFileAccesssor(smbFile: new NFSBridgeFile(nFSClientWrapper, () => context.Pairs?.TryGetNFSClient(context.Container))))
+                return new NFS2PlaylistFolder(new NFS2FolderFileAccesssor(smbFile: new NFSBridgeFile(client, () => context.Pairs?.TryGetNFSClient(context.Container))))
                 {
                     IsRoot = true,
                 };
-                return result;
             }
             return default;
         }

@@ -100,11 +100,11 @@ namespace dalnefen.Toolkit14
                         {
                             try
                             {
-                                var token = new ONEDRIVEBPlaylistFolder(clientId, clientSecret, refresh_token, path, scope);
+                                var folder = new ONEDRIVEBPlaylistFolder(clientId, clientSecret, refresh_token, path, scope);
                                 // Both listings must succeed; an exception from either skips the
                                 // save below.
-                                await token.GetPlaylistSubFoldersAsync();
-                                await token.GetFilesAsync();
+                                await folder.GetPlaylistSubFoldersAsync();
+                                await folder.GetFilesAsync();
                                 // Settings are written only after a successful listing, so a
                                 // failed test leaves the stored values unchanged. The scope is not
                                 // written back.

@@ -22,10 +22,10 @@ namespace dalnefen.Toolkit14
         {
 
             // Pairs is not null-checked here, unlike in the drive handlers.
-            var iptvAccessor = new PODCASTSFolderFileAccesssor(context.Pairs.TryGetValue("URL"));
-            var iptv = new PODCASTSPlaylistFolder(iptvAccessor);
-            iptv.IsRoot = true;
-            return iptv;
+            var accessor = new PODCASTSFolderFileAccesssor(context.Pairs.TryGetValue("URL"));
+            var folder = new PODCASTSPlaylistFolder(accessor);
+            folder.IsRoot = true;
+            return folder;
         }
 
         public async Task<string>
@@ -52,13 +52,13 @@ namespace dalnefen.Toolkit14
         /// </summary>
         internal static async Task<(bool, string)> TryLoadFeedAsync(string link)
         {
-            var iptv = new PODCASTSFolderFileAccesssor(link);
-            var files = await iptv.GetMediaFileItemsAsync();
-            var folders = await iptv.GetMediaFolderItemsAsync();
+            var accessor = new PODCASTSFolderFileAccesssor(link);
+            var files = await accessor.GetMediaFileItemsAsync();
+            var folders = await accessor.GetMediaFolderItemsAsync();
             if (files.IsNotEmptyItems() ||
                 folders.IsNotEmptyItems())
             {
-                return (true, iptv.Title);
+                return (true, accessor.Title);
             }
             return (false, string.Empty);
         }
@@ -78,15 +78,15 @@ namespace dalnefen.Toolkit14
                     if (link.IsNotEmptyItems())
                     {
 
-                        var msg = await TryLoadFeedAsync(link);
-                        if (msg.Item1)
+                        var feed = await TryLoadFeedAsync(link);
+                        if (feed.Item1)
                         {
                             c.RuntimeSettings["RuntimeType"] = RuntimeType;
                             // The title is stored only when the feed provides one, so an existing
                             // title is not overwritten with an empty string.
-                            if (msg.Item2.IsNotEmptyItems())
+                            if (feed.Item2.IsNotEmptyItems())
                             {
-                                c.RuntimeSettings["Title"] = msg.Item2;
+                                c.RuntimeSettings["Title"] = feed.Item2;
                             }
 
                             // An existing ID is kept so re-testing the same feed reuses its entry.

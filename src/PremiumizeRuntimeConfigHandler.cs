@@ -22,8 +22,7 @@ namespace dalnefen.Toolkit14
         public async Task<string> DownloadAsync(DownloadRuntimeConfigHandlerContext context)
         {
             PremiumizeFolderFileAccesssor accesssor = new PremiumizeFolderFileAccesssor(context.Pairs?.TryGetValue("APIKey"), null);
-            string result = await accesssor.DownloadAsync(context.Link);
-            return result;
+            return await accesssor.DownloadAsync(context.Link);
         }
 
         /// <summary>
@@ -59,8 +58,7 @@ namespace dalnefen.Toolkit14
                     IPlayListFolder folder = (await currentFolder.GetPlaylistSubFoldersAsync())?.FirstOrDefault(c => c.Name == currentFileOrFolder);
                     if (folder is null)
                     {
-                        var file = await currentFolder.GetFileAsync(fileName);
-                        return file;
+                        return await currentFolder.GetFileAsync(fileName);
                     }
                     else
                     {

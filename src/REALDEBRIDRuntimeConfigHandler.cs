@@ -44,8 +44,7 @@ namespace dalnefen.Toolkit14
 
         public async Task<string> DownloadAsync(DownloadRuntimeConfigHandlerContext context)
         {
-            var result = await CreateREALDEBRIDFolderFileAccesssor(context).DownloadAsync(context.Link);
-            return result;
+            return await CreateREALDEBRIDFolderFileAccesssor(context).DownloadAsync(context.Link);
         }
 
         public async Task<INamedRandomAccessStream> CreatePlaybackStreamAsync(CreateStreamRuntimeConfigHandlerContext context)

@@ -25,9 +25,9 @@ namespace dalnefen.Toolkit14
             var strPort = context.Pairs?.TryGetValue("ServerPort");
             var port = 22;
             // Ports outside 1 to 65535, and text that does not parse, fall back to 22.
-            if (int.TryParse(strPort, out var _port) && _port > 0 && _port <= 65535)
+            if (int.TryParse(strPort, out var parsedPort) && parsedPort > 0 && parsedPort <= 65535)
             {
-                port = _port;
+                port = parsedPort;
             }
             // The client connects here before any folder is listed, so a bad host or bad
             // credentials throw from CreateRootFolder rather than later.
@@ -86,9 +86,9 @@ namespace dalnefen.Toolkit14
                             try
                             {
                                 var port = 22;
-                                if (int.TryParse(strPort, out var _port) && _port > 0 && _port <= 65535)
+                                if (int.TryParse(strPort, out var parsedPort) && parsedPort > 0 && parsedPort <= 65535)
                                 {
-                                    port = _port;
+                                    port = parsedPort;
                                 }
                                 using var sftp = new SftpClient(new ConnectionInfo(host, port, username, new PasswordAuthenticationMethod(username, password)));
                                 sftp.Connect();

@@ -23,15 +23,13 @@ namespace dalnefen.Toolkit14
 
         /// <summary>
         /// Reads connection settings from the dictionary and returns a logged-in client, or throws
-        /// when connecting or login fails; ID and Path are read but not used here.
+        /// when connecting or login fails.
         /// </summary>
         public static SMBLibrary.Client.SMB2Client CreateClient(Dictionary<string, string> pairs)
         {
             string server = pairs?.TryGetValue("HostName");
             string username = pairs?.TryGetValue("UserName");
-            string password2 = pairs?.TryGetValue("Password");
-            var id = pairs?.TryGetValue("ID");
-            var path = pairs?.TryGetValue("Path");
+            string password = pairs?.TryGetValue("Password");
             string domain = pairs?.TryGetValue("DomainName");
 
             var client = new SMB2Client();
@@ -40,7 +38,7 @@ namespace dalnefen.Toolkit14
             {
                 // A missing domain is passed as an empty string so the login call gets no null
                 // domain.
-                if (client.Login(domain ?? string.Empty, username, password2) == SMBLibrary.NTStatus.STATUS_SUCCESS)
+                if (client.Login(domain ?? string.Empty, username, password) == SMBLibrary.NTStatus.STATUS_SUCCESS)
                 {
                     return client;
                 }

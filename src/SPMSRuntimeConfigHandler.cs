@@ -18,10 +18,10 @@ namespace dalnefen.Toolkit14
 
         public IPlayListFolder CreateRootFolder(PlayListFolderRuntimeConfigHandlerContext context)
         {
-            var mRuntimePairs = context.Pairs;
+            var pairs = context.Pairs;
             
-            var serverUrl = mRuntimePairs?.TryGetValue("ServerHost");
-            var serverPort = mRuntimePairs?.TryGetValue("ServerPort");
+            var serverUrl = pairs?.TryGetValue("ServerHost");
+            var serverPort = pairs?.TryGetValue("ServerPort");
 
             // An absent or empty port falls back to 3320. A non-numeric port makes int.Parse
             // throw.
@@ -29,12 +29,12 @@ namespace dalnefen.Toolkit14
             {
                 serverPort = "3320";
             }
-            var lc = new SPMSPlayListFolder
+            var folder = new SPMSPlayListFolder
             {
                 IsRoot = true,
             };
-            lc.SetStreamSocket(serverUrl, int.Parse(serverPort));
-            return lc;
+            folder.SetStreamSocket(serverUrl, int.Parse(serverPort));
+            return folder;
         }
 
         public async Task<string> DownloadAsync(DownloadRuntimeConfigHandlerContext context)
@@ -53,28 +53,28 @@ namespace dalnefen.Toolkit14
                 serverPort = "3320";
             }
 
-            SPMSFolderFileAccesssor fol = new SPMSFolderFileAccesssor();
-            fol.SetStreamSocket(serverUrl, int.Parse(serverPort));
+            SPMSFolderFileAccesssor accessor = new SPMSFolderFileAccesssor();
+            accessor.SetStreamSocket(serverUrl, int.Parse(serverPort));
 
             string rootPath = string.Empty;
             if (rootPath.IsEmptyItems())
             {
-                var subs = await fol.GetMediaFolderItemsAsync();
+                var subs = await accessor.GetMediaFolderItemsAsync();
                 if (subs != null)
                 {
                     if (subs.Count > 0)
                     {
-                        var im = subs[0];
+                        var first = subs[0];
                         // The root is the first folder's path with its own, last, name removed. For
                         // example, "/Music/Music" named "Music" gives "/Music/".
-                        var at = im.MediaFolderPath.LastIndexOf(im.MediaItemName);
-                        rootPath = at < 0 ? im.MediaFolderPath : im.MediaFolderPath.Remove(at);
+                        var at = first.MediaFolderPath.LastIndexOf(first.MediaItemName);
+                        rootPath = at < 0 ? first.MediaFolderPath : first.MediaFolderPath.Remove(at);
                     }
                 }
             }
             if (rootPath.IsEmptyItems())
             {
-                var files = await fol.GetMediaFileItemsAsync();
+                var files = await accessor.GetMediaFileItemsAsync();
                 if (files != null)
                 {
                     if (files.Count > 0)
@@ -84,13 +84,13 @@ namespace dalnefen.Toolkit14
                 }
             }
             
-            var de = new ScorpioServerFile
+            var file = new ScorpioServerFile
             {
                 Name = context.Parsed.Segments.LastOrDefault(),
                 FullName = $"{rootPath?.CleanPath()}{"/"}{context.Parsed.LocalPath?.CleanPath()}"
             };
             // The `as` cast yields null if the created stream is not an INamedRandomAccessStream.
-            return SPMSFolderFileAccesssor.FuncNamedStream(de, serverUrl, int.Parse(serverPort)) as INamedRandomAccessStream;
+            return SPMSFolderFileAccesssor.FuncNamedStream(file, serverUrl, int.Parse(serverPort)) as INamedRandomAccessStream;
         }
 
         public void InitDelegateMediaCategorizer()
@@ -107,10 +107,10 @@ namespace dalnefen.Toolkit14
                    serverPort = "3320";
                }
 
-               SPMSFolderFileAccesssor fol = new SPMSFolderFileAccesssor();
-               fol.SetStreamSocket(serverUrl, int.Parse(serverPort));
+               SPMSFolderFileAccesssor accessor = new SPMSFolderFileAccesssor();
+               accessor.SetStreamSocket(serverUrl, int.Parse(serverPort));
 
-               return fol;
+               return accessor;
            });
         }
 
@@ -122,7 +122,7 @@ namespace dalnefen.Toolkit14
                 try
                 {
                     c.Indicator?.Start();
-                    var guid = c?.RuntimeSettings?.TryGetValue("ID");
+                    var id = c?.RuntimeSettings?.TryGetValue("ID");
                     var serverUrl = c?.RuntimeSettings?.TryGetValue("ServerHost");
                     var serverPort = c?.RuntimeSettings?.TryGetValue("ServerPort");
 
@@ -139,17 +139,17 @@ namespace dalnefen.Toolkit14
                         {
                             try
                             {
-                                using var sf = new TcpClient();
-                                sf.Connect(serverUrl, port);
+                                using var client = new TcpClient();
+                                client.Connect(serverUrl, port);
                                 // If the server info or its Version is null, the lifted comparison
                                 // below is false and the Fail branch runs.
-                                var version = (await ScorpioSocketService.GetScorpioStreamingServerInfoAsync(sf, 10))?.Version;
+                                var version = (await ScorpioSocketService.GetScorpioStreamingServerInfoAsync(client, 10))?.Version;
                                 if (version >= 2)
                                 {
                                     c.RuntimeSettings["RuntimeType"] = this.RuntimeType;
                                     // An ID is only generated when none exists, so repeated tests
                                     // keep the same ID.
-                                    if (guid.IsEmptyItems())
+                                    if (id.IsEmptyItems())
                                     {
                                         c.RuntimeSettings["ID"] = Guid.NewGuid().ToString();
                                     }
@@ -178,9 +178,6 @@ namespace dalnefen.Toolkit14
                             context.AlertCallback($"1: {IRuntimeConfigHandlerExtension.Translate("Fail", context)} {ex.Message}");
                         }
                     }
-                    guid = null;
-                    serverUrl = null;
-                    serverPort = null;
                 }
                 catch (Exception ex)
                 {

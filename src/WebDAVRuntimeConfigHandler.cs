@@ -34,7 +34,7 @@ namespace dalnefen.Toolkit14
 			client.Port = baseuri.Port;
 			client.BasePath = baseuri.LocalPath;
 			client.Schema = baseuri.Scheme;
-			return new WebDAV2PlayListFolder(null, client, fullUrl) { IsRoot = true }; ;
+			return new WebDAV2PlayListFolder(null, client, fullUrl) { IsRoot = true };
 		}
 
 		public async Task<string> DownloadAsync(DownloadRuntimeConfigHandlerContext context)
@@ -84,7 +84,7 @@ namespace dalnefen.Toolkit14
 				try
 				{
 					c.Indicator?.Start();
-					string ID = c?.RuntimeSettings?.TryGetValue("ID");
+					string id = c?.RuntimeSettings?.TryGetValue("ID");
 
 					var serverUrl = c?.RuntimeSettings?.TryGetValue("ServerUrl");
 					var port = c?.RuntimeSettings?.TryGetValue("ServerPort");
@@ -143,7 +143,7 @@ namespace dalnefen.Toolkit14
 							await client.List("/", 1);
 							c.RuntimeSettings["FullUrl"] = serverUrl;
 							c.RuntimeSettings["RuntimeType"] = this.RuntimeType;
-							if (ID.IsEmptyItems())
+							if (id.IsEmptyItems())
 							{
 								c.RuntimeSettings["ID"] = Guid.NewGuid().ToString();
 							}
