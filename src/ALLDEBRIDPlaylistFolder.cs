@@ -21,9 +21,9 @@ namespace dalnefen.Toolkit14
         private ALLDEBRIDFolderFileAccesssor accessor;
         public bool IsRoot { get; set; }
 
-        public ALLDEBRIDPlaylistFolder(string client_id, string client_secret, string path)
+        public ALLDEBRIDPlaylistFolder(string clientId, string apiKey, string path)
         {
-            accessor = new ALLDEBRIDFolderFileAccesssor(client_id, client_secret, path);
+            accessor = new ALLDEBRIDFolderFileAccesssor(clientId, apiKey, path);
         }
         public ALLDEBRIDPlaylistFolder(ALLDEBRIDFolderFileAccesssor access)
         {
@@ -50,8 +50,7 @@ namespace dalnefen.Toolkit14
         /// </summary>
         public async Task<INamedRandomAccessStream> GetFileAsync(string name)
         {
-            var res = (await GetFilesAsync())?.FirstOrDefault(c => c.Name == name);
-            return res;
+            return (await GetFilesAsync())?.FirstOrDefault(c => c.Name == name);
         }
 
         public async Task<IReadOnlyList<INamedRandomAccessStream>> GetFilesAsync()

@@ -80,19 +80,18 @@ namespace dalnefen.Toolkit14
 
         public async Task<IReadOnlyList<INamedRandomAccessStream>> GetFilesAsync()
         {
-            var f_StreamNames = await GetFilesAsync(_serverUrl);
+            var webItems = await GetFilesAsync(_serverUrl);
             // Rows whose length is zero or missing count as non-files and are dropped. This
             // mirrors the Size < 1 test for directories.
-            var l = f_StreamNames?.Where(c => c.Size > 0).Select(c => new HttpNamedStream(c.Url, (ulong)(c.Size), c.Name, null))
+            return webItems?.Where(c => c.Size > 0).Select(c => new HttpNamedStream(c.Url, (ulong)(c.Size), c.Name, null))
                 .ToArray();
-            return l;
         }
 
         public async Task<IReadOnlyList<IPlayListFolder>> GetPlaylistSubFoldersAsync()
         {
-            var dic = await GetDirectoryAsync(_serverUrl);
+            var directories = await GetDirectoryAsync(_serverUrl);
             // Every directory row gets Size -1, so all of them pass this filter.
-            var g = dic?.Where(c => c.Size < 1).Select(c =>
+            return directories?.Where(c => c.Size < 1).Select(c =>
                         {
                             var folder = new ASPNETPlaylistFolder(c.Url);
                             // Listing entries usually carry a trailing slash, e.g. "movies/",
@@ -100,7 +99,6 @@ namespace dalnefen.Toolkit14
                             folder.FolderName = c.Name?.Trim(new char[] { '/' });
                             return folder;
                         }).ToArray();
-            return g;
         }
         /// <summary>
         /// Returns null on any failure: network, parsing, or a length cell that is not a number. A
@@ -141,9 +139,7 @@ namespace dalnefen.Toolkit14
                 var cellSelector = ".directory";
                 var cells = document.QuerySelectorAll(cellSelector);
 
-                var cells2 = cells.Select(c => new WebItem { Name = c.Children.FirstOrDefault(e => e.ClassName == "name")?.TextContent, Url = (c.Children.FirstOrDefault(e => e.ClassName == "name") as IHtmlAnchorElement)?.Href, Size = -1 }).ToArray();
-
-                return cells2;
+                return cells.Select(c => new WebItem { Name = c.Children.FirstOrDefault(e => e.ClassName == "name")?.TextContent, Url = (c.Children.FirstOrDefault(e => e.ClassName == "name") as IHtmlAnchorElement)?.Href, Size = -1 }).ToArray();
             }
             catch (Exception)
             {

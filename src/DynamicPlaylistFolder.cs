@@ -14,9 +14,9 @@ namespace dalnefen.Toolkit14
     {
         DynamicFolderFileAccesssor accessor;
         public bool IsRoot { get; set; }
-        public DynamicPlaylistFolder(Dictionary<string, string> url)
+        public DynamicPlaylistFolder(Dictionary<string, string> pairs)
         {
-            accessor = new DynamicFolderFileAccesssor(url);
+            accessor = new DynamicFolderFileAccesssor(pairs);
         }
         public DynamicPlaylistFolder(DynamicFolderFileAccesssor access)
         {
@@ -45,18 +45,18 @@ namespace dalnefen.Toolkit14
         {
 
 
-            var item = await accessor.GetMediaFileItemsAsync();
+            var items = await accessor.GetMediaFileItemsAsync();
             // An empty or missing result gives null, not an empty list, so callers must check for
             // null.
-            if (item.IsNotEmptyItems())
+            if (items.IsNotEmptyItems())
             {
                 List<INamedRandomAccessStream> data = new List<INamedRandomAccessStream>();
-                foreach (var item2 in item)
+                foreach (var item in items)
                 {
                     // Items that are not streams, such as subfolder accessors, are skipped.
-                    if (item2 is INamedRandomAccessStream ss)
+                    if (item is INamedRandomAccessStream stream)
                     {
-                        data.Add(ss);
+                        data.Add(stream);
                     }
                 }
                 return data;
@@ -65,12 +65,12 @@ namespace dalnefen.Toolkit14
         }
         public async Task<IReadOnlyList<IPlayListFolder>> GetPlaylistSubFoldersAsync()
         {
-            var item = await accessor.GetMediaFolderItemsAsync();
-            if (item.IsNotEmptyItems())
+            var items = await accessor.GetMediaFolderItemsAsync();
+            if (items.IsNotEmptyItems())
             {
                 // Only items that are themselves DynamicFolderFileAccesssor become subfolders;
                 // other item types are dropped.
-                return item.OfType<DynamicFolderFileAccesssor>().Select(c => new DynamicPlaylistFolder(c)).ToArray();
+                return items.OfType<DynamicFolderFileAccesssor>().Select(c => new DynamicPlaylistFolder(c)).ToArray();
 
             }
             return null;

@@ -47,8 +47,7 @@ namespace dalnefen.Toolkit14
         public async Task<ScorpioPlayer.Core.INamedRandomAccessStream> GetFileAsync(string name)
         {
             var fileItems = await GetFilesAsync();
-            var findFileItem = fileItems?.FirstOrDefault(c => c.Name == name);
-            return findFileItem;
+            return fileItems?.FirstOrDefault(c => c.Name == name);
         }
 
         /// <summary>
@@ -57,15 +56,15 @@ namespace dalnefen.Toolkit14
         /// </summary>
         public async Task<IReadOnlyList<ScorpioPlayer.Core.INamedRandomAccessStream>> GetFilesAsync()
         {
-            var item = await accessor.GetMediaFileItemsAsync();
+            var items = await accessor.GetMediaFileItemsAsync();
 
-            if(item.IsNotEmptyItems() == true)
+            if(items.IsNotEmptyItems() == true)
             {
                 var list = new List<ScorpioPlayer.Core.INamedRandomAccessStream>();
 
-                foreach (var it in item)
+                foreach (var item in items)
                 {
-                    var i = it as ScorpioPlayer.Core.INamedRandomAccessStream;
+                    var i = item as ScorpioPlayer.Core.INamedRandomAccessStream;
                     if(i != null)
                     {
                         list.Add(i);

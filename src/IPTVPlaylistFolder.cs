@@ -46,17 +46,17 @@ namespace dalnefen.Toolkit14
         {
 
 
-            var item = await accessor.GetMediaFileItemsAsync();
+            var items = await accessor.GetMediaFileItemsAsync();
             // Returns null for an empty result rather than an empty list.
-            if (item.IsNotEmptyItems())
+            if (items.IsNotEmptyItems())
             {
                 List<INamedRandomAccessStream> data = new List<INamedRandomAccessStream>();
-                foreach (var item2 in item)
+                foreach (var item in items)
                 {
                     // Keeps only stream items; group entries returned alongside them are ignored.
-                    if (item2 is INamedRandomAccessStream ss)
+                    if (item is INamedRandomAccessStream stream)
                     {
-                        data.Add(ss);
+                        data.Add(stream);
                     }
                 }
                 return data;
@@ -65,12 +65,12 @@ namespace dalnefen.Toolkit14
         }
         public async Task<IReadOnlyList<IPlayListFolder>> GetPlaylistSubFoldersAsync()
         {
-            var item = await accessor.GetMediaFolderItemsAsync();
-            if (item.IsNotEmptyItems())
+            var items = await accessor.GetMediaFolderItemsAsync();
+            if (items.IsNotEmptyItems())
             {
                 // Only IPTVFolderFileAccesssor items become subfolders. The list is null when the
                 // accessor returns nothing.
-                return item.OfType<IPTVFolderFileAccesssor>().Select(c => new IPTVPlaylistFolder(c)).ToArray();
+                return items.OfType<IPTVFolderFileAccesssor>().Select(c => new IPTVPlaylistFolder(c)).ToArray();
 
             }
             return null;

@@ -59,10 +59,10 @@ namespace dalnefen.Toolkit14
 					{
 						if (item is LocalNamedRandomAccessStream other)
 						{
-							var dir = other.file.FullName.ToString();
-							if (File.Exists(dir))
+							var path = other.file.FullName;
+							if (File.Exists(path))
 							{
-								File.Delete(dir);
+								File.Delete(path);
 							}
 						}
 					}
@@ -84,7 +84,7 @@ namespace dalnefen.Toolkit14
 		public async Task<IRandomAccessStreamOrNetStream> OpenReadAsync()
 		{
 			// The caller owns and must dispose the returned stream.
-			var stream = (Stream)File.OpenRead(file.FullName);
+			var stream = File.OpenRead(file.FullName);
 			return new IRandomAccessStreamOrNetStream() { Stream = stream };
 		}
 	}

@@ -45,8 +45,7 @@ namespace dalnefen.Toolkit14
 			// An empty or null listing returns null, not an empty array.
 			if (files.IsNotEmptyItems())
 			{
-				var result = files.Select(c => new MyISmbFile(c)).ToArray();
-				return result;
+				return files.Select(c => new MyISmbFile(c)).ToArray();
 			}
 
 			return null;

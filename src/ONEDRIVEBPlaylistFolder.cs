@@ -36,10 +36,10 @@ namespace dalnefen.Toolkit14
         /// bridge it already had.
         /// </summary>
         public ONEDRIVEBPlaylistFolder(ONEDRIVEFolderFileAccesssor access
-            , ONEDRIVEFolderFileAccesssor.IOneDriveGraphApi token)
+            , ONEDRIVEFolderFileAccesssor.IOneDriveGraphApi graphApi)
         {
             this.accessor = access;
-            this.accessor.BridgeOverride = token;
+            this.accessor.BridgeOverride = graphApi;
         }
         public ContentSource ContentSource => ContentSource.ONEDRIVE;
 

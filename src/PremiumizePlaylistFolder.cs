@@ -16,9 +16,9 @@ namespace dalnefen.Toolkit14
         PremiumizeFolderFileAccesssor accessor;
         public bool IsRoot { get; set; }
 
-        public PremiumizePlaylistFolder(string client_secret, string path)
+        public PremiumizePlaylistFolder(string apiKey, string path)
         {
-            accessor = new PremiumizeFolderFileAccesssor(client_secret, path);
+            accessor = new PremiumizeFolderFileAccesssor(apiKey, path);
         }
 
         public PremiumizePlaylistFolder(PremiumizeFolderFileAccesssor access)

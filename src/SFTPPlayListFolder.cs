@@ -24,15 +24,15 @@ namespace dalnefen.Toolkit14
             _sftpFile = sftpFile;
             // A null entry yields a null Name. A trailing slash is trimmed, so "music/" is shown
             // as "music".
-            var temp = _sftpFile?.Name;
-            if (temp.IsNotEmptyItems())
+            var name = _sftpFile?.Name;
+            if (name.IsNotEmptyItems())
             {
-                if (temp.EndsWith("/"))
+                if (name.EndsWith("/"))
                 {
-                    temp = temp.Substring(0, temp.Length - 1);
+                    name = name.Substring(0, name.Length - 1);
                 }
             }
-            this.Name = temp;
+            this.Name = name;
         }
         public ContentSource ContentSource => ContentSource.SFTP;
 

@@ -46,7 +46,7 @@ namespace dalnefen.Toolkit14
             // querying.
             if (TreeConnectPath.IsNotEmptyItems())
             {
-                var stream = await Task.Factory.StartNew<IReadOnlyList<INamedRandomAccessStream>>(() => 
+                var files = await Task.Factory.StartNew<IReadOnlyList<INamedRandomAccessStream>>(() => 
                 {
                     var result = SMB2ClientPortable.GetFiles(Client, TreeConnectPath, _currentPath);
 
@@ -77,7 +77,7 @@ namespace dalnefen.Toolkit14
                     return null;
                 });
 
-                return stream;
+                return files;
             }
 
             return Array.Empty<INamedRandomAccessStream>();
@@ -101,11 +101,11 @@ namespace dalnefen.Toolkit14
                 {
                     // ListShares fills its status out-parameter; the status is not checked, only
                     // whether names came back.
-                    var laa = Client.ListShares(out var result);
+                    var shares = Client.ListShares(out var result);
 
-                    if (laa.IsNotEmptyItems())
+                    if (shares.IsNotEmptyItems())
                     {
-                        return laa.Select(c =>
+                        return shares.Select(c =>
                         {
                             return new SMB2PlayListFolder(pairs)
                             {
@@ -117,13 +117,13 @@ namespace dalnefen.Toolkit14
                 }
                 else
                 {
-                    var laa = SMB2ClientPortable.GetFiles(Client, TreeConnectPath, currentPath);
+                    var listing = SMB2ClientPortable.GetFiles(Client, TreeConnectPath, currentPath);
                     // Folders need no open store, so the tree connection is released at once.
-                    laa.Item2?.Disconnect();
+                    listing.Item2?.Disconnect();
 
-                    if (laa.Item1.IsNotEmptyItems())
+                    if (listing.Item1.IsNotEmptyItems())
                     {
-                        return laa.Item1.Where(c => SMB2ClientPortable.IsFolder(c)).Select(c =>
+                        return listing.Item1.Where(c => SMB2ClientPortable.IsFolder(c)).Select(c =>
                         {
                             return new SMB2PlayListFolder(pairs)
                             {

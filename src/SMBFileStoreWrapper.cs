@@ -27,7 +27,6 @@ public class SMBFileStoreWrapper : ISMBFileStoreWrapper
     public NTStatusWrapper ReadFile(out byte[] data, object handle, long offset, int maxCount)
     {
         // The NTStatus result is turned into the wrapper status on return.
-        NTStatus c = fileStore.ReadFile(out data, handle, offset, maxCount);
-        return c;
+        return fileStore.ReadFile(out data, handle, offset, maxCount);
     }
 }

@@ -51,11 +51,11 @@ namespace dalnefen.Toolkit14
         /// </summary>
         public async Task<IRandomAccessStreamOrNetStream> OpenReadAsync()
         {
-            var smbStream2 = await _smbFile.GetInputStreamAsync();
+            var stream = await _smbFile.GetInputStreamAsync();
 
               return new IRandomAccessStreamOrNetStream()
               {
-                  Stream = smbStream2
+                  Stream = stream
               };
         }
 

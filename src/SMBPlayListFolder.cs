@@ -84,7 +84,7 @@ namespace dalnefen.Toolkit14
 
         public async Task<IReadOnlyList<IPlayListFolder>> GetPlaylistSubFoldersAsync()
         {
-            var sons = (await _smbFile.ListFilesAsync()).Where(c => c.IsDirectory() && !c.IsHidden()).Select(c =>
+            var subFolders = (await _smbFile.ListFilesAsync()).Where(c => c.IsDirectory() && !c.IsHidden()).Select(c =>
             {
                 // Names starting with "$", "." or "@" are skipped, along with hidden entries.
                 if (c.GetName().StartsWith("$") || c.GetName().StartsWith(".") || c.GetName().StartsWith("@"))
@@ -103,9 +103,9 @@ namespace dalnefen.Toolkit14
             }).Where(c => c != null).ToList();
 
             // Null rather than an empty list when nothing qualifies.
-            if (sons.IsNotEmptyItems())
+            if (subFolders.IsNotEmptyItems())
             {
-                return sons;
+                return subFolders;
             }
 
             return null;

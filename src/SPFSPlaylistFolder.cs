@@ -37,7 +37,7 @@ namespace dalnefen.Toolkit14
             }
 
             _server = new SPFSService();
-            _entry = InternetAccessEntry.Create(new MockIAccessSource() { Uri = serverUrl });
+            _entry = InternetAccessEntry.Create(new UrlAccessSource() { Uri = serverUrl });
         }
 
         public ContentSource ContentSource => ContentSource.SPFS;
@@ -106,12 +106,10 @@ namespace dalnefen.Toolkit14
 
             // Child paths are built by appending "/name", e.g. "/Music" plus "Live" gives
             // "/Music/Live".
-            var folder = (await _server.GetRootAsync(_entry, _path)).Where(c => c.size < 1).Select(c => new SPFSPlaylistFolder(_serverUrl, _path + "/" + c.name)).ToArray();
-
-            return folder;
+            return (await _server.GetRootAsync(_entry, _path)).Where(c => c.size < 1).Select(c => new SPFSPlaylistFolder(_serverUrl, _path + "/" + c.name)).ToArray();
         }
 
-        class MockIAccessSource : IAccessSource
+        class UrlAccessSource : IAccessSource
         {
             public string Key { get; set; }
             public string Uri { get; set; }

@@ -12,7 +12,7 @@ namespace dalnefen.Toolkit14
     /// </summary>
     public class SftpNamedStream : INamedRandomAccessStream
     {
-        private readonly SftpFile _smbFile;
+        private readonly SftpFile _sftpFile;
         private readonly string _name;
         private readonly SftpClient _client;
 
@@ -31,11 +31,11 @@ namespace dalnefen.Toolkit14
 
         public string DisplayName => Path.GetFileNameWithoutExtension(Name);
 
-        public SftpNamedStream(SftpFile smbFile, SftpClient client)
+        public SftpNamedStream(SftpFile sftpFile, SftpClient client)
         {
-            _smbFile = smbFile;
+            _sftpFile = sftpFile;
             _client = client;
-            _name = smbFile.Name;
+            _name = sftpFile.Name;
         }
 
         public string Name => _name;
@@ -47,11 +47,11 @@ namespace dalnefen.Toolkit14
         /// </summary>
         public async Task<IRandomAccessStreamOrNetStream> OpenReadAsync()
         {
-            var handle = _client.OpenRead(this._smbFile.FullName);
+            var stream = _client.OpenRead(this._sftpFile.FullName);
 
             return new IRandomAccessStreamOrNetStream()
             {
-                Stream = handle
+                Stream = stream
             };
         }
     }

@@ -18,14 +18,14 @@ namespace dalnefen.Toolkit14
     {
         WebDAVFolderFileAccesssor accessor;
 
-        public WebDAV2PlayListFolder(Item smbFile, Client webDavSession, string basePath)
+        public WebDAV2PlayListFolder(Item item, Client webDavSession, string basePath)
         {
-            accessor = new WebDAVFolderFileAccesssor(smbFile, webDavSession, basePath);
+            accessor = new WebDAVFolderFileAccesssor(item, webDavSession, basePath);
         }
 
-        public WebDAV2PlayListFolder(WebDAVFolderFileAccesssor webDavSession)
+        public WebDAV2PlayListFolder(WebDAVFolderFileAccesssor access)
         {
-            accessor = webDavSession;
+            accessor = access;
         }
 
         public bool IsRoot { get; set; }
@@ -55,17 +55,17 @@ namespace dalnefen.Toolkit14
 
             if (files.IsNotEmptyItems())
             {
-                var sss = new List<INamedRandomAccessStream>();
+                var streams = new List<INamedRandomAccessStream>();
                 foreach (var file in files)
                 {
-                    if (file is INamedRandomAccessStream lls)
+                    if (file is INamedRandomAccessStream stream)
                     {
-                        sss.Add(lls);
+                        streams.Add(stream);
                     }
                 }
 
                 // Can be empty if no item was a stream; null only when the accessor returned none.
-                return sss;
+                return streams;
             }
 
             return null;
