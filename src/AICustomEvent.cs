@@ -526,10 +526,10 @@ namespace dalnefen.Toolkit14
 
                 // Instead of going through the client, the metric is serialized to JSON,
                 // compressed, base64-encoded into Payload and posted to the "metrics" queue.
-                var qi = new UserProfileItem();
+                var profileItem = new UserProfileItem();
 
-                qi.Payload = System.Convert.ToBase64String(Zip.Compress(info.ToJSONString()));
-                this.Enqueue("metrics", qi.ToJSONString());
+                profileItem.Payload = System.Convert.ToBase64String(Zip.Compress(info.ToJSONString()));
+                this.Enqueue("metrics", profileItem.ToJSONString());
 
             }
             catch (Exception ex)

@@ -20,10 +20,10 @@ namespace dalnefen.Toolkit14
 			try
 			{
 				using HttpClient client = new HttpClient();
-				using var c = await client.GetAsync(url);
-				if (c.StatusCode == HttpStatusCode.Found || c.StatusCode == HttpStatusCode.Moved)
+				using var response = await client.GetAsync(url);
+				if (response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.Moved)
 				{
-					var location = c.Headers.Location.ToString();
+					var location = response.Headers.Location.ToString();
 					if (IsMagnetLink(location))
 					{
 						return location;
@@ -102,16 +102,16 @@ namespace dalnefen.Toolkit14
 			try
 			{
 				using HttpClient client = new HttpClient();
-				var c = await client.GetAsync(url);
-				if (c.StatusCode == HttpStatusCode.Found || c.StatusCode == HttpStatusCode.Moved)
+				var response = await client.GetAsync(url);
+				if (response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.Moved)
 				{
-					var location = c.Headers.Location.ToString();
-					c = await client.GetAsync(location);
+					var location = response.Headers.Location.ToString();
+					response = await client.GetAsync(location);
 				}
 
-				if (c.IsSuccessStatusCode)
+				if (response.IsSuccessStatusCode)
 				{
-					return await c.Content.ReadAsByteArrayAsync();
+					return await response.Content.ReadAsByteArrayAsync();
 				}
 
 			}

@@ -48,12 +48,12 @@ namespace dalnefen.Toolkit14
             await EnsureClientAsync();
             if (_rootPath == "transfers")
             {
-                var r = await Client.Transfers.ListAsync();
-                if (r.IsNotEmptyItems())
+                var transfers = await Client.Transfers.ListAsync();
+                if (transfers.IsNotEmptyItems())
                 {
                     // Only transfers that have a file id are looked up. The detail requests run
                     // concurrently, and results that come back null are dropped below.
-                    var tasks = r.Where(c => c.FileId.IsNotEmptyItems()).ToArray().AsParallel().Select(c => Client.Items.DetailsAsync(c.FileId)).ToArray();
+                    var tasks = transfers.Where(c => c.FileId.IsNotEmptyItems()).ToArray().AsParallel().Select(c => Client.Items.DetailsAsync(c.FileId)).ToArray();
                     await Task.WhenAll(tasks);
                     return [.. tasks.Where(c => c.Result != null).Select(c => c.Result).Select(c => new HttpNamedStream(c.Link, (ulong)c.Size, new FileInfo(c.Name).Name)
                                 {
@@ -70,10 +70,10 @@ namespace dalnefen.Toolkit14
             // item's details again instead of reusing a link from listing time.
             if (_rootPath == "files")
             {
-                var r = await Client.Items.ListAllAsync();
-                if (r.IsNotEmptyItems())
+                var items = await Client.Items.ListAllAsync();
+                if (items.IsNotEmptyItems())
                 {
-                    return [.. r.Select(c => new HttpNamedStream(c.Path, (ulong)c.Size, new FileInfo(c.Path).Name)
+                    return [.. items.Select(c => new HttpNamedStream(c.Path, (ulong)c.Size, new FileInfo(c.Path).Name)
                     {
                         UrlCallback = async () =>
                         {
@@ -88,10 +88,10 @@ namespace dalnefen.Toolkit14
             var folderId = (Torrent?.FolderId).IfEmptyUse(ItemContent?.FolderId.IfEmptyUse(ItemContent?.Id));
             if (folderId != null && folderId.IsNotEmptyItems())
             {
-                var i = await Client.Folder.ListAsync(folderId);
-                if (i != null && i.Content.IsNotEmptyItems())
+                var folder = await Client.Folder.ListAsync(folderId);
+                if (folder != null && folder.Content.IsNotEmptyItems())
                 {
-                    return [.. i.Content.Where(c => c.Type == "file").Select(c => new HttpNamedStream(c.Link, (ulong)c.Size, new FileInfo(c.Name).Name)
+                    return [.. folder.Content.Where(c => c.Type == "file").Select(c => new HttpNamedStream(c.Link, (ulong)c.Size, new FileInfo(c.Name).Name)
                     {
                         UrlCallback = async () =>
                         {
@@ -99,8 +99,8 @@ namespace dalnefen.Toolkit14
                         }
                     }
                     )];
-                };
-            };
+                }
+            }
 
 
             // Returns null, not an empty list, when nothing matched, so callers must check for
@@ -119,12 +119,12 @@ namespace dalnefen.Toolkit14
             }
             if (_rootPath == "transfers")
             {
-                var r = await Client.Transfers.ListAsync();
-                if (r.IsNotEmptyItems())
+                var transfers = await Client.Transfers.ListAsync();
+                if (transfers.IsNotEmptyItems())
                 {
                     // Only transfers with a folder id become folder nodes, because a child node
                     // lists its contents by that id.
-                    return [.. r.Where(c => c.FolderId.IsNotEmptyItems()).Select(c => new PremiumizeFolderFileAccesssor(c.Name) { Torrent = c, Client = Client })];
+                    return [.. transfers.Where(c => c.FolderId.IsNotEmptyItems()).Select(c => new PremiumizeFolderFileAccesssor(c.Name) { Torrent = c, Client = Client })];
                 }
 
             }
@@ -132,14 +132,14 @@ namespace dalnefen.Toolkit14
             var folderId = (Torrent?.FolderId).IfEmptyUse(ItemContent?.FolderId.IfEmptyUse(ItemContent?.Id));
             if (folderId != null && folderId.IsNotEmptyItems())
             {
-                var i = await Client.Folder.ListAsync(folderId);
-                if (i != null && i.Content.IsNotEmptyItems())
+                var folder = await Client.Folder.ListAsync(folderId);
+                if (folder != null && folder.Content.IsNotEmptyItems())
                 {
                     // Only sub-folders are returned here; files of the same folder come from
                     // GetMediaFileItemsAsync.
-                    return [.. i.Content.Where(c => c.Type == "folder").Select(c => new PremiumizeFolderFileAccesssor(c.Name) { ItemContent = c, Client = Client })];
-                };
-            };
+                    return [.. folder.Content.Where(c => c.Type == "folder").Select(c => new PremiumizeFolderFileAccesssor(c.Name) { ItemContent = c, Client = Client })];
+                }
+            }
 
 
             return null;
@@ -174,10 +174,10 @@ namespace dalnefen.Toolkit14
 
                 if (added == null)
                 {
-                    var t = await MagnetLinkDetector.DownloadBytesAsyncLocal(link);
-                    if (t.IsNotEmptyItems() && MagnetLinkDetector.IsTorrentFile(t))
+                    var torrentBytes = await MagnetLinkDetector.DownloadBytesAsyncLocal(link);
+                    if (torrentBytes.IsNotEmptyItems() && MagnetLinkDetector.IsTorrentFile(torrentBytes))
                     {
-                        added = await Client.Transfers.CreateAsync(t);
+                        added = await Client.Transfers.CreateAsync(torrentBytes);
                     }
                 }
 
@@ -187,31 +187,31 @@ namespace dalnefen.Toolkit14
                     // JSON is still returned.
                     try
                     {
-                        var p = await Client.Transfers.DirectDLAsync(link);
-                        if (p != null && p.Content.IsNotEmptyItems())
+                        var directDL = await Client.Transfers.DirectDLAsync(link);
+                        if (directDL != null && directDL.Content.IsNotEmptyItems())
                         {
                             // Episode matching uses the file name only, not its folders. If no
                             // file matches, there is no largest-file fallback, and the code falls
                             // through to the transfer's JSON.
                             if (config.FullSeason && config.Episode > 0)
                             {
-                                foreach (var c in p.Content)
+                                foreach (var c in directDL.Content)
                                 {
-                                    string fn = c?.Path;
-                                    if (fn.IsNotEmptyItems())
+                                    string fileName = c?.Path;
+                                    if (fileName.IsNotEmptyItems())
                                     {
-                                        fn = new FileInfo(fn).Name;
+                                        fileName = new FileInfo(fileName).Name;
                                     }
-                                    var nn = Helper.ParseSeasonEpisode(fn);
-                                    if (nn.Item1 && nn.Item2 == config.Season && nn.Item3 == config.Episode)
+                                    var parsed = Helper.ParseSeasonEpisode(fileName);
+                                    if (parsed.Item1 && parsed.Item2 == config.Season && parsed.Item3 == config.Episode)
                                     {
-                                        var c2 = c?.Link;
-                                        if (c2.IsNotEmptyItems())
+                                        var directLink = c?.Link;
+                                        if (directLink.IsNotEmptyItems())
                                         {
                                             return new DebridInstantDownloadResponse()
                                             {
-                                                InstantURL = c2,
-                                                InstantName = fn,
+                                                InstantURL = directLink,
+                                                InstantName = fileName,
                                                 InstantSize = c.Size,
                                                 Payload = added.ToJSONString().FromJSONObject<JObject>(),
                                             }.ToJSONString();
@@ -224,20 +224,20 @@ namespace dalnefen.Toolkit14
                             {
                                 // Picks the largest file. For example, with 700 MB and 4 GB files,
                                 // the 4 GB one is returned.
-                                var z = p.Content.OrderByDescending(c => c.Size).FirstOrDefault();
-                                var n = z?.Link;
-                                var m = z?.Path;
-                                if (m.IsNotEmptyItems())
+                                var largest = directDL.Content.OrderByDescending(c => c.Size).FirstOrDefault();
+                                var directLink = largest?.Link;
+                                var fileName = largest?.Path;
+                                if (fileName.IsNotEmptyItems())
                                 {
-                                    m = new FileInfo(m).Name;
+                                    fileName = new FileInfo(fileName).Name;
                                 }
-                                if (n.IsNotEmptyItems())
+                                if (directLink.IsNotEmptyItems())
                                 {
                                     return new DebridInstantDownloadResponse()
                                     {
-                                        InstantURL = n,
-                                        InstantName = m,
-                                        InstantSize = z.Size,
+                                        InstantURL = directLink,
+                                        InstantName = fileName,
+                                        InstantSize = largest.Size,
                                         Payload = added.ToJSONString().FromJSONObject<JObject>(),
                                     }.ToJSONString();
                                 }
